@@ -148,7 +148,7 @@ namespace Quarelix.NüHelp
             List<string> list = new List<string>();
             while (d != null)
             {
-                list.Add(d.Name.Trim('\\'));
+                list.Add(d.Name.Trim('\\', '/'));
                 d = d.Parent;
             }
             list.Reverse();

@@ -31,7 +31,7 @@ namespace Quarelix.Core.UI
             this.preferredTextTemplate = preferredTextTemplate;
         }
 
-        public ComboBox2(object[] items)
+        public ComboBox2(params object[] items)
             : this()
         {
             if (items != null)

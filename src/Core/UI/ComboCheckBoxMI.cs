@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Drawing.Design;
 using System.Linq;
 using System.Windows.Forms;
+using Quarelix.Core.UI.Internal;
 
 namespace Quarelix.Core.UI
 {
@@ -597,6 +598,19 @@ namespace Quarelix.Core.UI
 				}
 			}
 
+			/// <summary>
+			/// Index of the first menu item whose Tag equals the item; null matches null. -1 when none.
+			/// </summary>
+			int IndexOf(T item)
+			{
+				for (int i = 0; i < Items.Count; i++)
+				{
+					if (Equals(Items[i].Tag, item))
+						return i;
+				}
+				return -1;
+			}
+
 			public T this[int index]
 			{
 				get { return (T)Items[index].Tag; }
@@ -901,4 +915,19 @@ namespace Quarelix.Core.UI
 			}
 		}
 	}
+
+  /// <summary>
+  /// Non-generic form over object items; toggles may be null.
+  /// </summary>
+  public class ComboCheckBoxMI : ComboCheckBoxMI<object> {
+    public ComboCheckBoxMI(IEnumerable<object> items, bool @checked = false, IEnumerable<ToggleAttribute> toggles=null)
+      : base(items, @checked, toggles) { }
+  }
+
+  public class ComboCheckBox : ComboCheckBoxMI {
+    /// <summary>
+    /// Takes an IList and never passes toggles; use ComboCheckBoxMI to supply them.
+    /// </summary>
+    public ComboCheckBox(IList<object> items, bool @checked = false) : base(items, @checked, null) { }
+  }
 }

@@ -130,7 +130,7 @@ namespace Quarelix.Core.UI
         /// <summary>
         /// Measures what portion of the given rectangle overlaps the screens (summed over all screens) and returns true if it is at least the threshold
         /// </summary>
-        public static bool IsOnScreen(System.Drawing.Rectangle r, double threshold = 0.60)
+        public static bool IsOnScreen(this System.Drawing.Rectangle r, double threshold = 0.60)
         {
             int totalOverlap = 0;
             foreach (Screen sc in Screen.AllScreens)
@@ -149,7 +149,7 @@ namespace Quarelix.Core.UI
         /// <summary>
         /// Finds the screen that overlaps the given window region by the largest amount.  Returns the primary screen if 0 screens overlap the given region.
         /// </summary>
-        public static Screen MostOverlap(Rectangle r)
+        public static Screen MostOverlap(this Rectangle r)
         {
             // When nothing overlaps, the primary screen is returned, and a tie keeps the screen
             // found first.

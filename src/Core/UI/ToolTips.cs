@@ -314,7 +314,7 @@ namespace Quarelix.Core.UI
         /// Null or empty text is returned as is. Otherwise the text is cut at the first '\0',
         /// optionally stripped of HTML, then wrapped to maxWidthPixels in the default system font.
         /// </summary>
-        public static String DefaultFormatText(String text, int maxWidthPixels, bool stripHtmlTags, int? maxLines)
+        public static String DefaultFormatText(String text, int maxWidthPixels, bool stripHtmlTags = true, int? maxLines = null)
         {
             if (String.IsNullOrEmpty(text))
                 return text;

@@ -35,7 +35,7 @@ namespace Quarelix.Core.Utils
         /// case-insensitively; with no prefixes given, "#" and "0x" are tried. Any bad colour pair,
         /// or fewer than six digits as in "#FFF", gives Color.Empty.
         /// </summary>
-        public static Color ToColor(string hex, RGBOrder order = RGBOrder.RGB, params string[] prefixes)
+        public static Color ToColor(this string hex, RGBOrder order = RGBOrder.RGB, params string[] prefixes)
         {
             if (hex == null || hex.Length == 0)
                 return Color.Empty;

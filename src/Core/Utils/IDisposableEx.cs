@@ -8,7 +8,7 @@ namespace Quarelix.Core.Utils
 		/// Always returns null, so x = x.Dispose&lt;T&gt;() disposes and clears a field in one
 		/// step.
 		/// </summary>
-		public static T Dispose<T>(this IDisposable item) where T : class
+		public static T Dispose<T>(this T item) where T : class, IDisposable
 		{
 			if (item != null)
 				item.Dispose();
