@@ -136,7 +136,7 @@ namespace Quarelix.NüHelp
 
     private static void FindHHCExePath(SharedSettings s)
     {
-      string programFilesX86 = ProgramFilesx86();
+      string programFilesX86 = ProgramFilesx86() ?? ""; // null where the variable is not set, as on Linux
       string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
       string hhcInProgramFilesX86 = Path.Combine(programFilesX86, "HTML Help Workshop\\hhc.exe");

@@ -63,7 +63,8 @@ namespace Quarelix.Core.IO
 
 			DirectoryInfo di = new DirectoryInfo(path);
 			string root = di.Root.FullName.TrimEnd(new char[] { '\\' });
-			if (!root.StartsWith("\\\\"))
+			// Only a drive letter is looked up; a Unix root such as "/" has no share form.
+			if (!root.StartsWith("\\\\") && root.EndsWith(":"))
 			{
 				ManagementObject mo = new ManagementObject();
 				try

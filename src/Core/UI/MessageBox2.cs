@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Linq;
 using System.Timers;
 using Quarelix.Core.Utils;
 using Quarelix.Core.Media;
@@ -350,7 +351,7 @@ namespace Quarelix.Core.UI
             // force message queue creation on this thread
             // otherwise SetWindowsHookEx returns null on other threads
             NativeWindow w = new NativeWindow();
-            w.CreateHandle(new CreateParams());
+            w.CreateHandle(new CreateParams() { Caption = "" }); // Mono needs a caption
             w.ReleaseHandle();
         }
 
@@ -562,7 +563,46 @@ namespace Quarelix.Core.UI
 
         private static void AfterShow()
         {
-            
+            // Stops the managed timer of the box that has just closed, so it cannot close a later
+            // form.
+            if (managedTimers != null && managedTimers.Count > 0)
+            {
+                var timer = managedTimers.Pop();
+                if (timer != null) timer.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Timers of the boxes shown without the hook, innermost last; Show calls nest on a thread.
+        /// </summary>
+        [ThreadStatic]
+        static Stack<System.Windows.Forms.Timer> managedTimers;
+
+        /// <summary>
+        /// Where user32's hook is missing (Mono), a managed timer closes the box after the
+        /// timeout: the box is the form that has opened since this call.
+        /// </summary>
+        private static void StartManagedTimeout(MData data)
+        {
+            if (managedTimers == null) managedTimers = new Stack<System.Windows.Forms.Timer>();
+            System.Windows.Forms.Timer timer = null;
+            if (data.TimeoutMillis > 0)
+            {
+                List<Form> before = new List<Form>(Application.OpenForms.Cast<Form>());
+                timer = new System.Windows.Forms.Timer() { Interval = data.TimeoutMillis };
+                timer.Tick += delegate
+                {
+                    timer.Stop();
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (before.Contains(f)) continue;
+                        data.MessageTimedOut = true;
+                        f.Close();
+                    }
+                };
+                timer.Start();
+            }
+            managedTimers.Push(timer);
         }
 
         private static MData Initialize(IWin32Window owner, int timeoutMillis, string[] buttonText, MessageBoxIcon icon, 
@@ -638,7 +678,16 @@ namespace Quarelix.Core.UI
             data.MessageTimedOut = false;
             data.timerStarted = false;
 
-            int threadId = GetCurrentThreadId();
+            int threadId;
+            try
+            {
+                threadId = GetCurrentThreadId();
+            }
+            catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+            {
+                StartManagedTimeout(data);
+                return data;
+            }
             // The hook is installed on the calling thread only, just before MessageBox.Show runs
             // there, so it sees the box that call creates.
             data._hHook = SetWindowsHookEx(WH_CALLWNDPROCRET, data._hookProc, IntPtr.Zero, threadId);

@@ -360,7 +360,8 @@ namespace Quarelix.NüHelp.CHM
             psi.RedirectStandardOutput = true;
             psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
             var process = System.Diagnostics.Process.Start(psi);
-            process.PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal;
+            // A compiler that has already ended cannot be lowered, and needs not be.
+            try { process.PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal; } catch (InvalidOperationException) { }
             // Reading to the end of stdout blocks until hhc.exe closes its output.
             compilerMessages = process.StandardOutput.ReadToEnd();
             compilerMessages = compilerMessages.Replace("\r\r", "\r"); // I saw this once, just cleanup
