@@ -65,7 +65,7 @@ namespace Quarelix.Core.Interop.Word
 		{
 			if (obj != null)
 			{
-				Marshal.ReleaseComObject(obj);
+				if (Marshal.IsComObject(obj)) Marshal.ReleaseComObject(obj); // a stand-in is no COM object
 				obj = null;
 			}
 		}

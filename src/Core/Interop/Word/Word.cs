@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace Quarelix.Core.Interop.Word
@@ -15,7 +18,17 @@ namespace Quarelix.Core.Interop.Word
 
 		public Word()
 		{
-			Type wordType = Type.GetTypeFromProgID("Word.Application");
+			Type wordType;
+			try
+			{
+				wordType = Type.GetTypeFromProgID("Word.Application");
+			}
+			catch (NotImplementedException)
+			{
+				// Without COM activation (Mono), the class comes from the Word stand-in next to
+				// the program.
+				wordType = FromStandIn("Word.Application");
+			}
 			if (wordType == null)
 				throw new ArgumentException("Word is not installed (Word.Application is not found)");
 			app = Activator.CreateInstance(wordType);
@@ -110,9 +123,22 @@ namespace Quarelix.Core.Interop.Word
 			if (app != null)
 			{
 				Call(app, "Quit", SaveChanges, OriginalFormat, RouteDocument);
-				Marshal.ReleaseComObject(app);
+				if (Marshal.IsComObject(app)) Marshal.ReleaseComObject(app); // a stand-in is no COM object
 				app = null;
 			}
+		}
+
+		/// <summary>
+		/// The class of WordStandIn.dll, beside the program, that carries the ProgId; null when
+		/// there is none.
+		/// </summary>
+		private static Type FromStandIn(string progId)
+		{
+			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WordStandIn.dll");
+			if (!File.Exists(path))
+				return null;
+			return Assembly.LoadFrom(path).GetTypes().FirstOrDefault(t =>
+				t.GetCustomAttributes(typeof(ProgIdAttribute), false).Cast<ProgIdAttribute>().Any(a => a.Value == progId));
 		}
 
 		public void Dispose()

@@ -198,7 +198,7 @@ namespace Quarelix.Core.Interop.Word
 			// that CloseAll does not close it twice.
 			wd.Call(obj, "Close", SaveChanges, OriginalFormat, RouteDocument);
 			wd.Documents.documents.Remove(this);
-			Marshal.ReleaseComObject(obj);
+			if (Marshal.IsComObject(obj)) Marshal.ReleaseComObject(obj); // a stand-in is no COM object
 			obj = null;
 		}
 
