@@ -144,8 +144,14 @@ namespace Quarelix.NüHelp
             }
         }
 
-        public static void Execute(ProjectList projectList, Settings current)
+        /// <summary>
+        /// Converts and compiles every output file. The window passes its controller, so a stop
+        /// ends the run before the next compile, and a writer for the compiler's messages, which
+        /// otherwise go to the console.
+        /// </summary>
+        public static void Execute(ProjectList projectList, Settings current, ThreadController tcon = null, TextWriter log = null)
         {
+            if (log == null) log = Console.Out;
             foreach (ProjectList.OutputFile of in projectList.OutputFiles)
             {
                 // Each output file may carry its own settings file; once it has been loaded, it
@@ -161,7 +167,8 @@ namespace Quarelix.NüHelp
                 CHMDocument doc = new CHMDocument();
                 try
                 {
-                    Append(projectList.NumThreads, of, doc, current, tempFiles, null);
+                    Append(projectList.NumThreads, of, doc, current, tempFiles, tcon);
+                    if (tcon != null && tcon.IsStopRequested) return;
 
                     bool hideHeaders = current.BlankHeaders == BlankHeader.HideInTOC || current.BlankHeaders == BlankHeader.HideInTOCLinked;
                     // Headers are left alone only for a single entry that hides headers.
@@ -170,13 +177,13 @@ namespace Quarelix.NüHelp
                     string output = "";
                     List<string> warnings = new List<string>();
                     bool success = CHMCompile.Compile(doc, current, SharedSettings.Default.HHCExePath, out output, warnings);
-                    Console.WriteLine(output);
+                    log.WriteLine(output);
                     if (warnings.Count > 0)
                     {
-                        Console.WriteLine();
-                        Console.WriteLine("Warning messages:");
+                        log.WriteLine();
+                        log.WriteLine("Warning messages:");
                         foreach (string w in warnings)
-                            Console.WriteLine(w);
+                            log.WriteLine(w);
                     }
 
                     if (!success) throw new ArgumentException("Could not create CHM file for: " + of.RawArg + Environment.NewLine + output);

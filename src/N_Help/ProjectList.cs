@@ -224,6 +224,9 @@ namespace Quarelix.NüHelp
             // Skips ".exe" plus one following character, which is expected to be a closing quote
             // or a space.
             startPos += 5;
+            // The line ends the arguments as the end of the text does, so the last one is kept.
+            int lineEnd = startPos < text.Length ? text.IndexOfAny(new char[] { '\r', '\n' }, startPos) : -1;
+            if (lineEnd >= 0) text = text.Substring(0, lineEnd);
 
             List<string> args = new List<string>();
 

@@ -22,7 +22,7 @@ namespace NuHelp.Tests
             string ini = Path.Combine(Dir("parse-ini"), "project.ini");
             File.WriteAllText(ini, "");
             string text = "\"C:\\Program Files\\NuHelp.exe\" -NumThreads:2 \"-Path:" + docs + "\" -Ini:" + ini
-                + " \"-File:intro.html|usage.html*Intro|faq.html*+Usage Notes|end.html*-\" -File:other.html -SuccessBox:3000 -ErrorBox:-1";
+                + " \"-File:intro.html|usage.html*Intro|faq.html*+Usage Notes|end.html*-\" -File:other.html -SuccessBox:3000 -ErrorBox:-1\r\necho -File:later.html";
 
             ProjectList p = ProjectList.Parse(text);
 

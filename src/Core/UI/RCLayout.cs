@@ -518,7 +518,7 @@ namespace Quarelix.Core.UI
                 if (control is Control)
                     _control.Controls.Add((Control)control);
                 else
-                    _canvas.Add((System.Windows.UIElement)control);
+                    AddToCanvas(control);
 
                 if (_control != null && _canvas != null)
                     controlList.Add(control);
@@ -531,8 +531,8 @@ namespace Quarelix.Core.UI
             {
                 // Scale from pixels to points so WPF sizes can be converted to pixels in
                 // getSizeArrays.
-                double sx = ScreenUtils.PixelsToPoints(1, LengthDirection.Horizontal);
-                double sy = ScreenUtils.PixelsToPoints(1, LengthDirection.Vertical);
+                double sx = _canvas == null ? 1 : ScreenUtils.PixelsToPoints(1, LengthDirection.Horizontal);
+                double sy = _canvas == null ? 1 : ScreenUtils.PixelsToPoints(1, LengthDirection.Vertical);
                 Data pref = getComponentMap();
 
                 getSizeArrays(pref, SizeType.Preferred, sx, sy);
@@ -547,8 +547,8 @@ namespace Quarelix.Core.UI
         {
             get
             {
-                double sx = ScreenUtils.PixelsToPoints(1, LengthDirection.Horizontal);
-                double sy = ScreenUtils.PixelsToPoints(1, LengthDirection.Vertical);
+                double sx = _canvas == null ? 1 : ScreenUtils.PixelsToPoints(1, LengthDirection.Horizontal);
+                double sy = _canvas == null ? 1 : ScreenUtils.PixelsToPoints(1, LengthDirection.Vertical);
                 Data pref = getComponentMap();
 
                 getSizeArrays(pref, SizeType.Minimum, sx, sy);
@@ -575,7 +575,11 @@ namespace Quarelix.Core.UI
         }
 
         private IList controlList = null;
-        private Canvas2 _canvas = null;
+        /// <summary>
+        /// A Canvas2, kept as object so that the class loads where WPF is missing (Mono); WPF
+        /// types are named only in the methods that run for a canvas.
+        /// </summary>
+        private object _canvas = null;
         private Control _control = null;
 
         public RCLayout(Control winFormControl, Canvas2 wpfCanvas, int cols)
@@ -598,7 +602,7 @@ namespace Quarelix.Core.UI
                 if (value is Control)
                     Control = (Control)value;
                 else
-                    Canvas = (Canvas2)value;
+                    SetCanvas(value);
             }
         }
 
@@ -627,7 +631,7 @@ namespace Quarelix.Core.UI
         {
             get
             {
-                return _canvas;
+                return (Canvas2)_canvas;
             }
             set
             {
@@ -670,7 +674,7 @@ namespace Quarelix.Core.UI
                 _control.FontChanged += (object param0, System.EventArgs param1) =>
                 {
                     float d = _control.Font.Size - OldFontSize;
-                    Window win = Window.GetWindow(_canvas);
+                    Window win = Window.GetWindow((Canvas2)_canvas);
                     if (win!=null) {
                         win.FontSize = FontEx.SizeD(win.FontSize + d);
                     }
@@ -679,7 +683,7 @@ namespace Quarelix.Core.UI
 
                     Layout();
 
-                    _canvas.InvalidateArrange();
+                    ((Canvas2)_canvas).InvalidateArrange();
                 };
             }
             else if (_control != null)
@@ -718,18 +722,23 @@ namespace Quarelix.Core.UI
                 };
             }
             else if (_canvas != null)
-            {
-                this.controlList = _canvas.Children;
+                initCanvas();
+        }
+
+        private void initCanvas()
+        {
+            Canvas2 canvas = (Canvas2)_canvas;
+            this.controlList = canvas.Children;
 
                 bool NeverShown = true;
-                _canvas.IsVisibleChanged += (object param0, System.Windows.DependencyPropertyChangedEventArgs param1) =>
+                canvas.IsVisibleChanged += (object param0, System.Windows.DependencyPropertyChangedEventArgs param1) =>
                 {
                     // Window handlers are hooked on the first visibility change only, since the
                     // window is only reachable once the canvas is in a visual tree.
                     if (NeverShown) {
                         NeverShown = false;
 
-                        Window win = Window.GetWindow(_canvas);
+                        Window win = Window.GetWindow(canvas);
 
                         DependencyPropertyDescriptor fontSizeProperty = DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Control.FontSizeProperty, typeof(Window));
 
@@ -745,7 +754,16 @@ namespace Quarelix.Core.UI
                         };
                     }
                 };
-            }
+        }
+
+        private void AddToCanvas(object control)
+        {
+            ((Canvas2)_canvas).Add((System.Windows.UIElement)control);
+        }
+
+        private void SetCanvas(object value)
+        {
+            Canvas = (Canvas2)value;
         }
 
         private static void ensureCapacity(ArrayList list, int size)
@@ -947,19 +965,16 @@ namespace Quarelix.Core.UI
                 return;
             }
 
-            if (_canvas != null && !_canvas.CheckAccess())
-            {
-                _canvas.Dispatcher.Invoke(callLayout);
+            if (_canvas != null && InvokeOnCanvas())
                 return;
-            }
 
             int n = controlList.Count;
 
             int width = 0;
             int height = 0;
 
-            double sx = ScreenUtils.PixelsToPoints(1, LengthDirection.Horizontal);
-            double sy = ScreenUtils.PixelsToPoints(1, LengthDirection.Vertical);
+            double sx = _canvas == null ? 1 : ScreenUtils.PixelsToPoints(1, LengthDirection.Horizontal);
+            double sy = _canvas == null ? 1 : ScreenUtils.PixelsToPoints(1, LengthDirection.Vertical);
 
             if (_control != null)
             {
@@ -968,10 +983,7 @@ namespace Quarelix.Core.UI
                 height = rect.Height;
             }
             else
-            {
-                width = (int)(_canvas.ActualWidth / sx);
-                height = (int)(_canvas.ActualHeight / sy);
-            }
+                GetCanvasSize(sx, sy, out width, out height);
 
             Insets insets = OverallInsets;
 
@@ -1296,11 +1308,7 @@ namespace Quarelix.Core.UI
                             max.Height = size.Height;
                         }
                         else
-                        {
-                            System.Windows.FrameworkElement ui = (System.Windows.FrameworkElement)component;
-                            max.Width = double.IsInfinity(ui.MaxWidth) ? 0 : (int)(ui.MaxWidth / sx);
-                            max.Height = double.IsInfinity(ui.MaxHeight) ? 0 : (int)(ui.MaxHeight / sy);
-                        }
+                            GetWpfMaximumSize(component, max, sx, sy);
 
                         Insets insets2 = this.getInsets(component, row, col);
                         int preferredWidth = d.Width;
@@ -1397,18 +1405,7 @@ namespace Quarelix.Core.UI
                             control.SetBounds(posX, posY, preferredWidth, preferredHeight);
                         }
                         else
-                        {
-                            System.Windows.FrameworkElement ui = (System.Windows.FrameworkElement)component;
-                            // Layout works in pixels; WPF elements take device-independent units,
-                            // so the pixel values are multiplied back by the pixel-to-point factor
-                            // and offset by the canvas padding.
-                            ui.Width = preferredWidth * sx;
-                            ui.Height = preferredHeight * sy;
-                            if (!isAlignY)
-                                System.Windows.Controls.Canvas.SetTop(ui, posY * sy + _canvas.Padding.Top);
-                            if (!isAlignX)
-                                System.Windows.Controls.Canvas.SetLeft(ui, posX * sx + _canvas.Padding.Left);
-                        }
+                            PlaceOnCanvas(component, posX, posY, preferredWidth, preferredHeight, sx, sy, isAlignX, isAlignY);
                     }
 
                     // Advances by the rounded track size plus its gap; the gap after the last
@@ -1481,6 +1478,44 @@ namespace Quarelix.Core.UI
             // Clears the flag set when a deferred layout was queued so the next LayoutEngine call
             // can queue again.
             layoutPending = false;
+        }
+
+        private bool InvokeOnCanvas()
+        {
+            Canvas2 canvas = (Canvas2)_canvas;
+            if (canvas.CheckAccess())
+                return false;
+            canvas.Dispatcher.Invoke(callLayout);
+            return true;
+        }
+
+        private void GetCanvasSize(double sx, double sy, out int width, out int height)
+        {
+            Canvas2 canvas = (Canvas2)_canvas;
+            width = (int)(canvas.ActualWidth / sx);
+            height = (int)(canvas.ActualHeight / sy);
+        }
+
+        private static void GetWpfMaximumSize(Object component, Dim max, double sx, double sy)
+        {
+            System.Windows.FrameworkElement ui = (System.Windows.FrameworkElement)component;
+            max.Width = double.IsInfinity(ui.MaxWidth) ? 0 : (int)(ui.MaxWidth / sx);
+            max.Height = double.IsInfinity(ui.MaxHeight) ? 0 : (int)(ui.MaxHeight / sy);
+        }
+
+        private void PlaceOnCanvas(Object component, int posX, int posY, int preferredWidth, int preferredHeight, double sx, double sy, bool isAlignX, bool isAlignY)
+        {
+            Canvas2 canvas = (Canvas2)_canvas;
+            System.Windows.FrameworkElement ui = (System.Windows.FrameworkElement)component;
+            // Layout works in pixels; WPF elements take device-independent units,
+            // so the pixel values are multiplied back by the pixel-to-point factor
+            // and offset by the canvas padding.
+            ui.Width = preferredWidth * sx;
+            ui.Height = preferredHeight * sy;
+            if (!isAlignY)
+                System.Windows.Controls.Canvas.SetTop(ui, posY * sy + canvas.Padding.Top);
+            if (!isAlignX)
+                System.Windows.Controls.Canvas.SetLeft(ui, posX * sx + canvas.Padding.Left);
         }
 
         private void GetFloatingObjects(Data prefData, List<Object> alignX, List<Object> alignY)
@@ -1620,6 +1655,59 @@ namespace Quarelix.Core.UI
             return ret;
         }
 
+        /// <summary>
+        /// The size of a WPF element in pixels, for getSizeArrays.
+        /// </summary>
+        private static void GetWpfSize(Object component, SizeType size, RCParam p, double sx, double sy, ref int w, ref int h)
+        {
+            System.Windows.FrameworkElement control = (System.Windows.FrameworkElement)component;
+
+            if (size == SizeType.Preferred)
+            {
+                System.Windows.Size wpfSize;
+                if (control is IPreferredSize)
+                {
+                    IPreferredSize preferredSize = (IPreferredSize)control;
+                    wpfSize = preferredSize.PreferredSize;
+                }
+                else
+                {
+                    wpfSize = control.DesiredSize;
+                }
+
+                if (wpfSize.Width < control.MinWidth)
+                    wpfSize.Width = control.MinWidth;
+                if (wpfSize.Height < control.MinHeight)
+                    wpfSize.Height = control.MinHeight;
+
+                // Sizes are kept in pixels; WPF units are divided by the pixel-to-point
+                // factor and truncated.
+                w = (int)(wpfSize.Width / sx);
+                h = (int)(wpfSize.Height / sy);
+
+
+                // now factor-in from p.prefWidth and also from p.prefHeight
+                if (p != null)
+                {
+                    if (p.prefWidth.HasValue)
+                        w = p.prefWidth.Value;
+
+                    if (p.prefHeight.HasValue)
+                        h = p.prefHeight.Value;
+                }
+            }
+            else if (size == SizeType.Minimum)
+            {
+                w = (int)(control.MinWidth / sx);
+                h = (int)(control.MinHeight / sy);
+            }
+            else if (size == SizeType.Maximum)
+            {
+                w = (int)(control.MaxWidth / sx);
+                h = (int)(control.MaxHeight / sy);
+            }
+        }
+
         private void getSizeArrays(Data data, SizeType size, double sx, double sy)
         {
             int n = controlList.Count;
@@ -1635,55 +1723,8 @@ namespace Quarelix.Core.UI
 
                 RCParam p = get(component);
 
-                if (component is System.Windows.UIElement)
-                {
-                    System.Windows.FrameworkElement control = (System.Windows.FrameworkElement)component;
-
-                    if (size == SizeType.Preferred)
-                    {
-                        System.Windows.Size wpfSize;
-                        if (control is IPreferredSize)
-                        {
-                            IPreferredSize preferredSize = (IPreferredSize)control;
-                            wpfSize = preferredSize.PreferredSize;
-                        }
-                        else
-                        {
-                            wpfSize = control.DesiredSize;
-                        }
-
-                        if (wpfSize.Width < control.MinWidth)
-                            wpfSize.Width = control.MinWidth;
-                        if (wpfSize.Height < control.MinHeight)
-                            wpfSize.Height = control.MinHeight;
-
-                        // Sizes are kept in pixels; WPF units are divided by the pixel-to-point
-                        // factor and truncated.
-                        w = (int)(wpfSize.Width / sx);
-                        h = (int)(wpfSize.Height / sy);
-
-
-                        // now factor-in from p.prefWidth and also from p.prefHeight
-                        if (p != null)
-                        {
-                            if (p.prefWidth.HasValue)
-                                w = p.prefWidth.Value;
-
-                            if (p.prefHeight.HasValue)
-                                h = p.prefHeight.Value;
-                        }
-                    }
-                    else if (size == SizeType.Minimum)
-                    {
-                        w = (int)(control.MinWidth / sx);
-                        h = (int)(control.MinHeight / sy);
-                    }
-                    else if (size == SizeType.Maximum)
-                    {
-                        w = (int)(control.MaxWidth / sx);
-                        h = (int)(control.MaxHeight / sy);
-                    }
-                }
+                if (!(component is Control))
+                    GetWpfSize(component, size, p, sx, sy, ref w, ref h);
                 else
                 {
                     Control control = (Control)component;

@@ -345,7 +345,7 @@ namespace Quarelix.NüHelp.CHM {
 				writeEncoding = Encoding.GetEncoding(s.HtmlFilesWriteEncoding);
 
 			if (readEncoding == null && s.HtmlFilesReadEncoding >= 0)
-				readEncoding = Encoding.GetEncoding(Settings.Default.HtmlFilesReadEncoding);
+				readEncoding = Encoding.GetEncoding(s.HtmlFilesReadEncoding);
 
 			if (string.IsNullOrEmpty(outputFolder))
 				outputFolder = htmlFile.Directory.FullName; // writes temp files into the same folder as the source

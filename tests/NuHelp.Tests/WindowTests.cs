@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Quarelix.NüHelp;
+using Xunit;
+
+namespace NuHelp.Tests
+{
+    /// <summary>
+    /// The main window as the program creates it, driven on this thread, which pumps its
+    /// messages while a run goes on.
+    /// </summary>
+    public class WindowTests : IDisposable
+    {
+        readonly Batch b = new Batch("window");
+        readonly NüHelpForm form;
+        readonly TreeView tree;
+        readonly TextBox output;
+
+        public WindowTests()
+        {
+            Settings.Default.OutputFolder = b.Out;
+            Settings.Default.OpenAfterCompile = false;
+            b.Doc("guide.html", "<h1>Introduction</h1><p>Start.</p><h2>Installing</h2><p>Copy.</p><h2>Usage</h2><p>Run.</p>");
+            b.Doc("notes.html", "<h1>Release Notes</h1><p>New.</p>");
+            b.Doc("faq.html", "<h1>Questions</h1><p>Asked.</p>");
+            form = new NüHelpForm();
+            form.Show();
+            tree = All(form).OfType<TreeView>().Single();
+            output = All(form).OfType<TextBox>().Single(t => t.Multiline);
+        }
+
+        public void Dispose()
+        {
+            form.Dispose();
+        }
+
+        static IEnumerable<Control> All(Control c)
+        {
+            foreach (Control x in c.Controls)
+            {
+                yield return x;
+                foreach (Control y in All(x)) yield return y;
+            }
+        }
+
+        void Wait()
+        {
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while (form.IsBusy && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.False(form.IsBusy, "the run did not end");
+            Application.DoEvents();
+        }
+
+        /// <summary>
+        /// The tree's node texts, with "[" and "]" around the children of a node.
+        /// </summary>
+        string Tree()
+        {
+            return string.Join(" ", Texts(tree.Nodes));
+        }
+
+        static IEnumerable<string> Texts(TreeNodeCollection nodes)
+        {
+            foreach (TreeNode n in nodes)
+            {
+                yield return n.Text;
+                if (n.Nodes.Count == 0) continue;
+                yield return "[";
+                foreach (string t in Texts(n.Nodes)) yield return t;
+                yield return "]";
+            }
+        }
+
+        string Project(string args)
+        {
+            string bat = Path.Combine(b.Dir, "project.bat");
+            File.WriteAllText(bat, "\"" + Path.Combine(b.Dir, "NuHelp.exe") + "\" \"-Path:" + b.Dir + "\" " + args + "\r\n");
+            return bat;
+        }
+
+        [Fact]
+        public void OpenShowsTheTopicsOfEachOutput()
+        {
+            form.OpenProject(Project("\"-File:guide.html|notes.html*Usage\" -File:faq.html"));
+            Wait();
+
+            Assert.Equal("guide.chm [ Introduction [ Installing Usage [ Release Notes ] ] ] faq.chm [ Questions ]", Tree());
+            Assert.Equal("NüHelp - project.bat", form.Text.Replace("testhost", "NüHelp"));
+        }
+
+        [Fact]
+        public void AddAndInsertPlaceDocumentsInTheTree()
+        {
+            form.OpenProject(Project("-File:guide.html"));
+            Wait();
+
+            form.AddDocuments(new[] { Path.Combine(b.Dir, "faq.html") }, null);
+            Wait();
+            tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0];
+            form.AddDocuments(new[] { Path.Combine(b.Dir, "notes.html") }, InsertPosition.Below);
+            Wait();
+
+            Assert.Equal("guide.chm [ Introduction [ Installing Release Notes Usage ] Questions ]", Tree());
+        }
+
+        [Fact]
+        public void SaveWritesTheProjectsCommandLine()
+        {
+            form.OpenProject(Project("-File:guide.html"));
+            Wait();
+            tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[1];
+            form.AddDocuments(new[] { Path.Combine(b.Dir, "notes.html") }, InsertPosition.Nested);
+            Wait();
+
+            string saved = Path.Combine(b.Dir, "saved.bat");
+            form.SaveProject(saved);
+
+            string line = File.ReadAllText(saved);
+            Assert.EndsWith(" -Path:" + b.Dir + Path.DirectorySeparatorChar + " -File:guide.html|notes.html*Usage -SuccessBox:5000 -ErrorBox:5000", line);
+            Assert.Equal("Usage", ProjectList.Parse(new FileInfo(saved)).OutputFiles[0].Entries[1].Topic);
+        }
+
+        [Fact]
+        public void CompileWritesTheCHMAndShowsTheCompilerOutput()
+        {
+            form.OpenProject(Project("\"-File:guide.html|notes.html*Usage\""));
+            Wait();
+
+            form.Compile();
+            Wait();
+
+            Assert.True(File.Exists(Path.Combine(b.Out, "guide.chm")));
+            Assert.Contains("Writing CHM", output.Text);
+            Assert.EndsWith("Compiling done." + Environment.NewLine, output.Text);
+        }
+
+        [Fact]
+        public void StopEndsABuildBeforeTheNextDocument()
+        {
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "word.docx"), Path.Combine(b.Dir, "word.docx"));
+            SharedSettings.Default.NumThreads = 1;
+            form.OpenProject(Project("-File:word.docx|notes.html|faq.html"));
+            form.Stop();
+            Wait();
+            SharedSettings.Default.NumThreads = 3;
+
+            Assert.Equal("word.chm [ Overview [ Setup Usage ] ]", Tree());
+            Assert.Contains("Reloading stopped.", output.Text);
+        }
+    }
+}
