@@ -152,7 +152,10 @@ namespace NuHelp.Tests
             Wait();
             SharedSettings.Default.NumThreads = 3;
 
-            Assert.Equal("word.chm [ Overview [ Setup Usage ] ]", Tree());
+            // The Word document may or may not have been converted when the stop came; the
+            // documents after it are never appended.
+            Assert.DoesNotContain("Release Notes", Tree());
+            Assert.DoesNotContain("Questions", Tree());
             Assert.Contains("Reloading stopped.", output.Text);
         }
     }

@@ -117,7 +117,7 @@ namespace Quarelix.Core.UI
                     }
                 }
 
-                int arrowWidth = GetSystemMetrics(2);
+                int arrowWidth = SystemInformation.VerticalScrollBarWidth; // SM_CXVSCROLL, also where user32 is missing
 
                 Padding marg = this.Margin;
                 Size sz = base.GetPreferredSize(proposedSize);

@@ -204,7 +204,15 @@ namespace Quarelix.Core.UI
                 int n = CheckedItems.Count;
                 // The count tooltip is placed at the right edge, one control height above the
                 // menu, and kept up for about 100 seconds.
-                tt.Show(n + " checked", DropMenu, Width, -Height, 99999);
+                try
+                {
+                    tt.Show(n + " checked", DropMenu, Width, -Height, 99999);
+                }
+                catch (InvalidCastException)
+                {
+                    // Mono's ToolTip cannot show over a drop-down, which is not in a form; the
+                    // count is only a hint.
+                }
             }
         }
 

@@ -86,12 +86,15 @@ namespace Quarelix.Core.UI
 
         /// <summary>
         /// The first candidate whose font has the glyphs of its text; the last candidate when none
-        /// has. Names, texts, sizes and styles pair up by index; styles may be null or short.
+        /// has. Names, texts, sizes and styles pair up by index; styles may be null or short, and
+        /// the other lists may differ in length.
         /// </summary>
         public static FontMetricData CreateFont(string[] fontNames, string[] texts, float[] sizes, FontStyle[] styles = null)
         {
             FontMetricData result = null;
-            for (int i = 0; i < fontNames.Length; i++)
+            // The shortest list decides how many candidates there are.
+            int n = Math.Min(fontNames.Length, Math.Min(texts.Length, sizes.Length));
+            for (int i = 0; i < n; i++)
             {
                 FontStyle style = styles != null && i < styles.Length ? styles[i] : FontStyle.Regular;
                 Font font = new Font(fontNames[i], sizes[i], style);

@@ -1708,6 +1708,27 @@ namespace Quarelix.Core.UI
             }
         }
 
+        static readonly bool isMono = Type.GetType("Mono.Runtime") != null;
+
+        /// <summary>
+        /// Mono's Windows Forms gives check boxes, radio buttons and buttons their default size as
+        /// preferred size, whatever their text, and a numeric up-down almost none; these are
+        /// measured here as Windows measures them.
+        /// </summary>
+        private static Size MonoPreferredSize(Control control)
+        {
+            Size s = control.PreferredSize;
+            Size text = TextRenderer.MeasureText(control.Text, control.Font);
+            Padding pad = control.Padding;
+            if (control is CheckBox && ((CheckBox)control).Appearance == Appearance.Normal || control is RadioButton)
+                return new Size(text.Width + 20 + pad.Horizontal, Math.Max(text.Height, 13) + 4 + pad.Vertical);
+            if (control is ButtonBase && control.Text.Length > 0)
+                return new Size(Math.Max(s.Width, text.Width + 16 + pad.Horizontal), Math.Max(s.Height, text.Height + 8 + pad.Vertical));
+            if (control is UpDownBase)
+                return new Size(control.Width, Math.Max(control.Height, control.Font.Height + 7));
+            return s;
+        }
+
         private void getSizeArrays(Data data, SizeType size, double sx, double sy)
         {
             int n = controlList.Count;
@@ -1738,7 +1759,7 @@ namespace Quarelix.Core.UI
                     if (size == SizeType.Preferred)
                     {
                         RCParam p2 = get(component);
-                        Size s = control.PreferredSize;
+                        Size s = isMono ? MonoPreferredSize(control) : control.PreferredSize;
                         if (p2 != null && p2.prefWidth.HasValue)
                             s.Width = p2.prefWidth.Value;
                         if (p2 != null && p2.prefHeight.HasValue)

@@ -359,11 +359,22 @@ namespace Quarelix.Core.UI
             {
                 // format the text to remove newlines and line-up on specified column width
                 System.Drawing.Font dialogFont = System.Drawing.SystemFonts.DefaultFont; // SystemFonts.DialogFont doesn't look right on win7
-                // No line limit is passed on as int.MaxValue lines.
-                text = WrapText(text, maxWidthPixels, dialogFont.Name, dialogFont.Size, (maxLines.HasValue) ? maxLines.Value : int.MaxValue);
+                // No line limit is passed on as int.MaxValue lines. Where WPF is missing (Mono), the
+                // text stays unwrapped.
+                try
+                {
+                    if (!noWpf)
+                        text = WrapText(text, maxWidthPixels, dialogFont.Name, dialogFont.Size, (maxLines.HasValue) ? maxLines.Value : int.MaxValue);
+                }
+                catch (System.IO.FileNotFoundException)
+                {
+                    noWpf = true;
+                }
             }
             return text;
         }
+
+        static bool noWpf = false;
 
         /// <summary>
         /// Greedy wrapper that measures the growing line with WPF FormattedText, breaks at spaces
