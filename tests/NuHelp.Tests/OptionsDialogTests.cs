@@ -50,15 +50,6 @@ namespace NuHelp.Tests
             return t;
         }
 
-        static IEnumerable<Control> All(Control c)
-        {
-            foreach (Control x in c.Controls)
-            {
-                yield return x;
-                foreach (Control y in All(x)) yield return y;
-            }
-        }
-
         [Fact]
         public void OptionsTab()
         {
@@ -131,12 +122,12 @@ namespace NuHelp.Tests
             s.CHMOptions.DefaultWindow = "main";
             Assert.Equal(s.CHMOptions.Windows[0].ToString(), RoundTrip(s).CHMOptions.Windows[0].ToString());
 
-            TabControl tabs = All(dialog).OfType<TabControl>().Single();
+            TabControl tabs = Ui.All(dialog).OfType<TabControl>().Single();
             tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Windows");
             Application.DoEvents();
-            Button add = All(dialog).OfType<Button>().Single(x => x.Text == "Add" && x.Parent.Parent is WindowsPanel);
+            Button add = Ui.All(dialog).OfType<Button>().Single(x => x.Text == "Add" && x.Parent.Parent is WindowsPanel);
             add.PerformClick();
-            ComboBoxT<string> defaultWindow = All(dialog).OfType<ComboBoxT<string>>().Single(x => x.Parent.Parent is WindowsPanel);
+            ComboBoxT<string> defaultWindow = Ui.All(dialog).OfType<ComboBoxT<string>>().Single(x => x.Parent.Parent is WindowsPanel);
             defaultWindow.SelectedItem = "main2";
             Settings t = new Settings();
             dialog.ApplyValues(t);
@@ -156,26 +147,6 @@ namespace NuHelp.Tests
             Assert.Contains("main2=\"\"", hhp);
         }
 
-        /// <summary>
-        /// Answers the next window that opens (a file dialog or a message box): types the file
-        /// name, when given, into its file name box and presses the button with that caption.
-        /// </summary>
-        static void Answer(string button, string fileName = null)
-        {
-            List<Form> before = Application.OpenForms.Cast<Form>().ToList();
-            Timer timer = new Timer() { Interval = 100 };
-            timer.Tick += delegate
-            {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible);
-                if (f == null) return;
-                timer.Dispose();
-                if (fileName != null)
-                    All(f).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
-                All(f).OfType<Button>().Single(x => x.Text.Replace("&", "") == button).PerformClick();
-            };
-            timer.Start();
-        }
-
         ToolStripMenuItem FileMenu(string text)
         {
             return ((ToolStripMenuItem)dialog.MainMenuStrip.Items[0]).DropDownItems.OfType<ToolStripMenuItem>().Single(x => x.Text.Replace("&", "") == text);
@@ -183,7 +154,7 @@ namespace NuHelp.Tests
 
         TextBox TitleBox()
         {
-            return All(dialog).OfType<TextBox>().First(x => x.Text == dialog.Current.CHMOptions.Title);
+            return Ui.All(dialog).OfType<TextBox>().First(x => x.Text == dialog.Current.CHMOptions.Title);
         }
 
         [Fact]
@@ -196,7 +167,7 @@ namespace NuHelp.Tests
             dialog.Show();
             string saved = Path.Combine(b.Dir, "saved.ini");
 
-            Answer("Save", saved);
+            Ui.Answer("Save|" + saved);
             FileMenu("Save As...").PerformClick();
             // Another file, as the dialog writes it, so that Open has no edits to ask about.
             Settings other = new Settings() { FilePath = Path.Combine(b.Dir, "other.ini") };
@@ -205,7 +176,7 @@ namespace NuHelp.Tests
             other.Save();
             dialog.InitFields(Settings.Load(other.FilePath), files);
             Assert.Equal("Other", dialog.Current.CHMOptions.Title);
-            Answer("Open", saved);
+            Ui.Answer("Open|" + saved);
             FileMenu("Open...").PerformClick();
 
             Assert.Equal(saved, dialog.Current.FilePath);
@@ -232,7 +203,7 @@ namespace NuHelp.Tests
             Assert.Equal(DialogResult.No, dialog.CheckSave());
 
             TitleBox().Text = "After";
-            Answer("Yes");
+            Ui.Answer("Yes");
             Assert.Equal(DialogResult.Yes, dialog.CheckSave());
             Assert.Equal("After", Settings.Load(file).CHMOptions.Title);
         }
@@ -244,13 +215,13 @@ namespace NuHelp.Tests
             s.HtmlHeader = "one two one";
             dialog.InitFields(s, files);
             dialog.Show();
-            TabControl tabs = All(dialog).OfType<TabControl>().Single();
+            TabControl tabs = Ui.All(dialog).OfType<TabControl>().Single();
             tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "HTML");
             Application.DoEvents();
-            RichTextBox2 editor = All(dialog).OfType<RichTextBox2>().First(x => x.Visible && x.Text == "one two one");
+            RichTextBox2 editor = Ui.All(dialog).OfType<RichTextBox2>().First(x => x.Visible && x.Text == "one two one");
 
             editor.ShowFindTextPanel();
-            FindTextPanel find = All(editor).OfType<FindTextPanel>().Single();
+            FindTextPanel find = Ui.All(editor).OfType<FindTextPanel>().Single();
             find.FindTextBox.Text = "one";
             find.DoFindText(true);
             Assert.Equal((0, 3), (editor.SelectionStart, editor.SelectionLength));

@@ -29,22 +29,13 @@ namespace NuHelp.Tests
             b.Doc("faq.html", "<h1>Questions</h1><p>Asked.</p>");
             form = new NüHelpForm();
             form.Show();
-            tree = All(form).OfType<TreeView>().Single();
-            output = All(form).OfType<TextBox>().Single(t => t.Multiline);
+            tree = Ui.All(form).OfType<TreeView>().Single();
+            output = Ui.All(form).OfType<TextBox>().Single(t => t.Multiline);
         }
 
         public void Dispose()
         {
             form.Dispose();
-        }
-
-        static IEnumerable<Control> All(Control c)
-        {
-            foreach (Control x in c.Controls)
-            {
-                yield return x;
-                foreach (Control y in All(x)) yield return y;
-            }
         }
 
         void Wait()
@@ -157,6 +148,21 @@ namespace NuHelp.Tests
             Assert.DoesNotContain("Release Notes", Tree());
             Assert.DoesNotContain("Questions", Tree());
             Assert.Contains("Reloading stopped.", output.Text);
+        }
+    
+        [Fact]
+        public void OptionsAppliesOnOKAndLeavesTheWindowUsable()
+        {
+            form.OpenProject(Project("-File:guide.html"));
+            Wait();
+            ToolStripMenuItem project = (ToolStripMenuItem)form.MainMenuStrip.Items[1];
+
+            Ui.Answer("OK", "No");
+            project.DropDownItems.OfType<ToolStripMenuItem>().Single(x => x.Text == "O&ptions...").PerformClick();
+            Wait();
+
+            Assert.True(form.Enabled);
+            Assert.Contains("Reloading done.", output.Text);
         }
     }
 }

@@ -288,7 +288,11 @@ namespace Quarelix.Core.UI
             this.lastResult = GetDefaultOption(buttons);
             if (pack)
                 Pack();
+            // Mono's Windows Forms leaves the owner disabled when a modal dialog ends by hiding.
+            Control ownerControl = owner as Control;
+            bool ownerEnabled = ownerControl != null && ownerControl.Enabled;
             if (owner == null) base.ShowDialog(); else base.ShowDialog(owner);
+            if (ownerEnabled) ownerControl.Enabled = true;
 
             ActivateOwnerForm();
 
