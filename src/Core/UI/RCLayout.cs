@@ -730,30 +730,30 @@ namespace Quarelix.Core.UI
             Canvas2 canvas = (Canvas2)_canvas;
             this.controlList = canvas.Children;
 
-                bool NeverShown = true;
-                canvas.IsVisibleChanged += (object param0, System.Windows.DependencyPropertyChangedEventArgs param1) =>
-                {
-                    // Window handlers are hooked on the first visibility change only, since the
-                    // window is only reachable once the canvas is in a visual tree.
-                    if (NeverShown) {
-                        NeverShown = false;
+            bool NeverShown = true;
+            canvas.IsVisibleChanged += (object param0, System.Windows.DependencyPropertyChangedEventArgs param1) =>
+            {
+                // Window handlers are hooked on the first visibility change only, since the
+                // window is only reachable once the canvas is in a visual tree.
+                if (NeverShown) {
+                    NeverShown = false;
 
-                        Window win = Window.GetWindow(canvas);
+                    Window win = Window.GetWindow(canvas);
 
-                        DependencyPropertyDescriptor fontSizeProperty = DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Control.FontSizeProperty, typeof(Window));
+                    DependencyPropertyDescriptor fontSizeProperty = DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Control.FontSizeProperty, typeof(Window));
 
-                        if (fontSizeProperty != null) {
-                            fontSizeProperty.AddValueChanged(win, delegate(object o, EventArgs e) {
-                                Layout();
-                            });
-                        }
-
-                        win.SizeChanged += (object sender, System.Windows.SizeChangedEventArgs args) =>
-                        {
+                    if (fontSizeProperty != null) {
+                        fontSizeProperty.AddValueChanged(win, delegate(object o, EventArgs e) {
                             Layout();
-                        };
+                        });
                     }
-                };
+
+                    win.SizeChanged += (object sender, System.Windows.SizeChangedEventArgs args) =>
+                    {
+                        Layout();
+                    };
+                }
+            };
         }
 
         private void AddToCanvas(object control)
