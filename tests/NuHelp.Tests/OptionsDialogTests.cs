@@ -245,5 +245,20 @@ namespace NuHelp.Tests
             var a = t.AdvancedOptions;
             Assert.Equal(("/bin/true", "tokens.csv", "Title|Local", Quarelix.Core.IO.QuoteMode.Always), (a.PrecompileProcess, a.OutputTokensFilename, a.OutputTokens, a.QuoteMode));
         }
+
+        [Fact]
+        public void ThePreviewOfTheTokensFileLeavesTheDialogEnabled()
+        {
+            dialog.InitFields(Start(), files);
+            dialog.Show();
+            TabControl tabs = Ui.All(dialog).OfType<TabControl>().Single();
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Advanced");
+            Application.DoEvents();
+
+            Ui.Answer("OK");
+            Ui.All(dialog).OfType<Button>().Single(x => x.Text == "Preview...").PerformClick();
+
+            Assert.True(dialog.Enabled);
+        }
     }
 }

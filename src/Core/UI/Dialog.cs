@@ -288,8 +288,9 @@ namespace Quarelix.Core.UI
             this.lastResult = GetDefaultOption(buttons);
             if (pack)
                 Pack();
-            // Mono's Windows Forms leaves the owner disabled when a modal dialog ends by hiding.
-            Control ownerControl = owner as Control;
+            // Mono's Windows Forms leaves the owner, passed in or set through Owner, disabled when
+            // a modal dialog ends by hiding.
+            Control ownerControl = (owner ?? Owner) as Control;
             bool ownerEnabled = ownerControl != null && ownerControl.Enabled;
             if (owner == null) base.ShowDialog(); else base.ShowDialog(owner);
             if (ownerEnabled) ownerControl.Enabled = true;
