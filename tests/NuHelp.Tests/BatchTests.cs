@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Quarelix.Core.UI;
 using Quarelix.NüHelp;
@@ -81,6 +82,17 @@ namespace NuHelp.Tests
         }
 
         [Fact]
+        public void ADocumentWithoutAHeadCompilesLikeAnyOther()
+        {
+            Batch b = new Batch("nohead");
+            File.WriteAllText(Path.Combine(b.Dir, "questions.html"), "<html><body><h1>Questions</h1><p>Why?</p><h2>Licensing</h2><p>Free.</p></body></html>");
+
+            b.Run("-File:questions.html");
+
+            Assert.Equal("[ Questions [ Licensing ] ]", b.Names("questions.hhc"));
+        }
+
+        [Fact]
         public void ExecuteWritesTheConstantsTokensLogAndExtraFilesAndDeletesTemporaryFiles()
         {
             Batch b = new Batch("outputs");
@@ -102,6 +114,19 @@ namespace NuHelp.Tests
             Assert.True(File.Exists(Path.Combine(b.Out, "a.chm")));
             foreach (string temp in new[] { "One.html", "Two.html", "a.hhc", "a.hhp", "a_files" })
                 Assert.False(File.Exists(Path.Combine(b.Out, temp)) || Directory.Exists(Path.Combine(b.Out, temp)), temp);
+        }
+
+        [Fact]
+        public void TheQuickGuideHasEveryPageThatHelpConstantsNames()
+        {
+            Batch b = new Batch("quickguide");
+            File.Copy(Path.Combine(Batch.RepoRoot, "src", "N_Help", "Help", "QuickGuide.html"), Path.Combine(b.Dir, "QuickGuide.html"));
+
+            b.Run("-File:QuickGuide.html");
+
+            string constants = b.Read("QuickGuide.cs");
+            foreach (FieldInfo f in typeof(HelpConstants).GetFields())
+                Assert.Contains("String " + f.Name + " = \"" + f.GetValue(null) + "\";", constants);
         }
 
         [Theory]

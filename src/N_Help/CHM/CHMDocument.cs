@@ -785,9 +785,9 @@ namespace Quarelix.NüHelp.CHM {
 					sw.WriteLine("<html>");
 
 					// The head is written without "</head>" so the scripts can be added before it
-					// is closed.
+					// is closed; a document without a head gets an empty one.
 					int pos = html_head.IndexOf("</head>", sc);
-					sw.WriteLine(html_head.Substring(0, pos));
+					sw.WriteLine(pos >= 0 ? html_head.Substring(0, pos) : "<head>");
 
 					if (data.IndexOf("parser(", sc) >= 0)
 						sw.WriteLine(scriptLinkFile);
