@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Quarelix.Core.Interop.Word;
 using Quarelix.NüHelp;
 using Xunit;
 
@@ -49,6 +50,23 @@ namespace NuHelp.Tests
             ArgumentException ex = Assert.Throws<ArgumentException>(() => b.Run("-File:missing.docx"));
 
             Assert.Equal("Word document file '" + missing + "' does not exist.", ex.Message);
+        }
+
+        [Fact]
+        public void AMailMergeToANewDocumentOpensAFurtherDocument()
+        {
+            Batch b = new Batch("mailmerge");
+            string data = Path.Combine(b.Dir, "data.csv");
+            File.WriteAllText(data, "Name\nAda\n");
+            using (Word word = new Word())
+            {
+                WordDocument doc = word.Documents.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "word.docx"));
+                doc.MailMerge.OpenDataSource(data);
+                doc.MailMerge.Destination = WdMailMergeDestination.wdSendToNewDocument;
+                doc.MailMerge.Execute();
+
+                Assert.Equal(2, word.Documents.Count);
+            }
         }
     }
 }
