@@ -50,6 +50,13 @@ namespace NuHelp.Tests
             return t;
         }
 
+        void SelectTab(string text)
+        {
+            TabControl tabs = Ui.All(dialog).OfType<TabControl>().Single();
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == text);
+            Application.DoEvents();
+        }
+
         [Fact]
         public void OptionsTab()
         {
@@ -122,9 +129,7 @@ namespace NuHelp.Tests
             s.CHMOptions.DefaultWindow = "main";
             Assert.Equal(s.CHMOptions.Windows[0].ToString(), RoundTrip(s).CHMOptions.Windows[0].ToString());
 
-            TabControl tabs = Ui.All(dialog).OfType<TabControl>().Single();
-            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Windows");
-            Application.DoEvents();
+            SelectTab("Windows");
             Button add = Ui.All(dialog).OfType<Button>().Single(x => x.Text == "Add" && x.Parent.Parent is WindowsPanel);
             add.PerformClick();
             ComboBoxT<string> defaultWindow = Ui.All(dialog).OfType<ComboBoxT<string>>().Single(x => x.Parent.Parent is WindowsPanel);
@@ -215,9 +220,7 @@ namespace NuHelp.Tests
             s.HtmlHeader = "one two one";
             dialog.InitFields(s, files);
             dialog.Show();
-            TabControl tabs = Ui.All(dialog).OfType<TabControl>().Single();
-            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "HTML");
-            Application.DoEvents();
+            SelectTab("HTML");
             RichTextBox2 editor = Ui.All(dialog).OfType<RichTextBox2>().First(x => x.Visible && x.Text == "one two one");
 
             editor.ShowFindTextPanel();
@@ -251,9 +254,7 @@ namespace NuHelp.Tests
         {
             dialog.InitFields(Start(), files);
             dialog.Show();
-            TabControl tabs = Ui.All(dialog).OfType<TabControl>().Single();
-            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Advanced");
-            Application.DoEvents();
+            SelectTab("Advanced");
 
             Ui.Answer("OK");
             Ui.All(dialog).OfType<Button>().Single(x => x.Text == "Preview...").PerformClick();
