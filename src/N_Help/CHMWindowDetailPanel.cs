@@ -134,7 +134,8 @@ namespace Quarelix.NüHelp
         public bool ReadOnly
         {
             get { return _readOnly; }
-            set { _readOnly = value; SetReadOnly(this, value); }
+            // Leaving read-only puts the jump controls back in step with their buttons.
+            set { _readOnly = value; SetReadOnly(this, value); comboButtons_CheckedChanged(null, null); }
         }
 
         /// <summary>
@@ -163,7 +164,7 @@ namespace Quarelix.NüHelp
         {
             get
             {
-                this.ApplyValues(current);
+                if (current != null) this.ApplyValues(current);
                 return current;
             }
         }

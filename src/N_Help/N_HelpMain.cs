@@ -308,7 +308,9 @@ namespace Quarelix.NüHelp
                         numDone++;
                     }
 
-                    if ((tcon != null && tcon.IsStopRequested) || numDone == queue.Length)
+                    // After a stop, the caller is released by CheckAllThreadsDone once every thread
+                    // has ended, so that none still works on the document.
+                    if (numDone == queue.Length)
                     {
                         mre.Set();
                     }

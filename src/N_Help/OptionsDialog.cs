@@ -180,6 +180,8 @@ namespace Quarelix.NüHelp
                     {
                         ApplyValues(Current);
                         Current.Save();
+                        // The saved values are now the ones that CheckSave compares with.
+                        CurrentOrigXML = Current.ToXML(null);
                     }
 
                     addFilename(Current.FilePath);

@@ -158,7 +158,7 @@ namespace Quarelix.NüHelp
 	            "0x043a Maltese",
 	            "0x0458 Manipuri",
 	            "0x0481 Maori - New Zealand",
-	            "0x0471 Mapudungun",
+	            "0x047a Mapudungun",
 	            "0x044e Marathi",
 	            "0x047c Mohawk",
 	            "0x0450 Mongolian (Cyrillic)",
@@ -495,9 +495,9 @@ namespace Quarelix.NüHelp
             s.CreateCSharpFile = cbCreateCSharpFile.Checked;
             s.CSharpFilename = tbCSharpFilename.Text.Trim();
             s.CSharpNamespace = tbCSharpNamespace.Text.Trim();
-            // Seconds become whole milliseconds by truncation, e.g. 2.5 gives 2500 and 0.5 gives
-            // 500. The largest value, 9999 s, gives 9,999,000, which fits in an int.
-            s.HtmlFileLockedTimeoutMillis = (int) (Convert.ToDouble(nudFileLockedTimeoutSeconds.Value) * 1000);
+            // Seconds become whole milliseconds, e.g. 2.5 gives 2500 and 0.5 gives 500; the decimal
+            // product is exact. The largest value, 9999 s, gives 9,999,000, which fits in an int.
+            s.HtmlFileLockedTimeoutMillis = (int) (nudFileLockedTimeoutSeconds.Value * 1000);
             s.OverrideHTags = cbOverrideHTags.Checked;
             s.HTagSize = comboHTagSize.SelectedItem;
             s.MaxNestedHeader = comboMaxNestedHeader.SelectedItem;

@@ -64,6 +64,8 @@ namespace Quarelix.NüHelp
             else
                 sb.Append(exePath);
 
+            sb.Append(" -NumThreads:").Append(projectList.NumThreads);
+
             string currentIniFilePath = Settings.Default.FilePath;
 
             foreach (OutputFile outputFile in projectList.OutputFiles)
@@ -300,7 +302,10 @@ namespace Quarelix.NüHelp
                 }
                 else if (arg.StartsWith("-NumThreads:", stringComp))
                 {
-                    int.TryParse(arg.Substring(arg.IndexOf(':') + 1), NumberStyles.Any, CultureInfo.InvariantCulture, out projectList.NumThreads);
+                    // A value that fails to parse keeps the default count.
+                    int numThreads;
+                    if (int.TryParse(arg.Substring(arg.IndexOf(':') + 1), NumberStyles.Any, CultureInfo.InvariantCulture, out numThreads))
+                        projectList.NumThreads = numThreads;
                 }
                 else if (arg.StartsWith("-Path:", stringComp))
                 {

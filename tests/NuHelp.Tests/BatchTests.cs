@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Quarelix.Core.UI;
 using Quarelix.NüHelp;
@@ -70,6 +72,32 @@ namespace NuHelp.Tests
         }
 
         [Fact]
+        public void EachHeadingGetsATopicFileOfItsOwnWithItsBodyAndItsText()
+        {
+            Batch b = new Batch("headings");
+            b.Doc("a.html", "<div><h1>Setup</h1></div><p>One</p><h1>SETUP</h1><p>Two</p><h1>Tags &amp;lt;p&amp;gt;</h1><p>Three</p>");
+
+            b.Run("-File:a.html");
+
+            Assert.Equal("[ Setup SETUP Tags &amp;lt;p&amp;gt; ]", b.Names("a.hhc"));
+            Assert.Contains("\"SETUP-2.html\"", b.Read("a.hhc"));
+            Assert.Single(Regex.Matches(b.Read("Setup.html"), "<h1"));
+        }
+
+        [Fact]
+        public void DocumentsAreReadInTheEncodingOfTheirSettings()
+        {
+            Batch b = new Batch("encoding");
+            b.Settings.HtmlFilesReadEncoding = 1252;
+            b.Settings.HHCEncoding = 65001;
+            File.WriteAllBytes(Path.Combine(b.Dir, "a.html"), Encoding.GetEncoding(1252).GetBytes("<html><body><h1>Café</h1></body></html>"));
+
+            b.Run("-File:a.html");
+
+            Assert.Equal("[ Café ]", b.Names("a.hhc"));
+        }
+
+        [Fact]
         public void IndexTakesKeywordsAndCategories()
         {
             Batch b = new Batch("index");
@@ -100,6 +128,7 @@ namespace NuHelp.Tests
             b.Settings.CSharpNamespace = "Help";
             b.Settings.AdvancedOptions.OutputTokensFilename = "tokens.txt";
             b.Settings.AdvancedOptions.OutputTokens = "Title|Local";
+            b.Settings.AdvancedOptions.TokenLiteralChar = "";
             b.Settings.CHMOptions.ErrorLogFile = "log.txt";
             b.Settings.ExtraFiles.Add(b.Doc("style.css", ""));
             b.Doc("a.html", "<h1>One</h1><p>1</p><h2>Two</h2><p>2</p>");

@@ -68,9 +68,11 @@ namespace NuHelp.Tests
             s.BlankHeaders = BlankHeader.HideInTOCNotLinked;
             s.DeleteTempFiles = false;
             s.HtmlFileLockedTimeoutMillis = 2500;
+            s.CHMOptions.Language = "0x047a Mapudungun";
             Settings t = RoundTrip(s);
             Assert.Equal(("My Help", "Two.html", "out/help.chm"), (t.CHMOptions.Title, t.CHMOptions.DefaultTopic, t.CHMOptions.CompiledFile));
             Assert.Equal(("h5", BlankHeader.HideInTOCNotLinked, false, 2500), (t.MaxNestedHeader, t.BlankHeaders, t.DeleteTempFiles, t.HtmlFileLockedTimeoutMillis));
+            Assert.Equal("0x047a Mapudungun", t.CHMOptions.Language);
         }
 
         [Fact]
@@ -231,6 +233,12 @@ namespace NuHelp.Tests
             find.DoFindText(true);
             Assert.Equal(8, editor.SelectionStart);
             find.DoFindText(false);
+            Assert.Equal(0, editor.SelectionStart);
+
+            // In the compact layout Find Previous is a menu item; a search with no match says so.
+            find.FindTextBox.Text = "three";
+            Ui.All(find).OfType<SplitButton>().Single().DropDownMenu.Items.Cast<ToolStripItem>().Single(x => x.Text == "Find Previous").PerformClick();
+            find.DoFindText(null);
             Assert.Equal(0, editor.SelectionStart);
         }
 

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Quarelix.Core.UI;
 using Quarelix.NüHelp;
 using Xunit;
 
@@ -150,6 +153,32 @@ namespace NuHelp.Tests
             Assert.Contains("Reloading stopped.", output.Text);
         }
     
+        [Fact]
+        public void CtrlShiftSpaceResetsTheFontSize()
+        {
+            form.Font = form.Font.NewSize(20);
+            Pump();
+            Assert.Equal(20, form.Font.Size);
+
+            object[] args = { new Message(), Keys.Control | Keys.Shift | Keys.Space };
+            Assert.True((bool)typeof(Form2).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args));
+            Pump();
+
+            Assert.Equal(SystemFonts.DefaultFont.Size, form.Font.Size);
+        }
+
+        /// <summary>
+        /// A font change waits until no other has come for 75 ms.
+        /// </summary>
+        static void Pump()
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
         [Fact]
         public void OptionsAppliesOnOKAndLeavesTheWindowUsable()
         {

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Quarelix.Core.Interop.Word;
+using Quarelix.Core.Utils;
 using Quarelix.NüHelp;
+using Quarelix.NüHelp.CHM;
 using Xunit;
 
 namespace NuHelp.Tests
@@ -19,6 +22,23 @@ namespace NuHelp.Tests
 
             Assert.True(File.Exists(Path.Combine(b.Out, "word.chm")));
             Assert.Equal("[ Overview [ Setup Usage [ Release Notes ] ] ]", b.Names("word.hhc"));
+        }
+
+        [Fact]
+        public void AStopWaitsForTheDocumentThatIsStillBeingConverted()
+        {
+            Batch b = new Batch("stopwait");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "word.docx"), Path.Combine(b.Dir, "word.docx"));
+            b.Doc("a.html", "<h1>A</h1>");
+            b.Doc("b.html", "<h1>B</h1>");
+            ThreadController tcon = new ThreadController();
+            // b.html, alone on the second thread, is loaded first and stops the run.
+            tcon.ProgressChanged += (s, e) => tcon.RequestStop("Stopped.");
+            List<string> tempFiles = new List<string>();
+
+            NüHelpMain.Append(2, ProjectList.Parse(new[] { "-Path:" + b.Dir, "-File:word.docx|a.html|b.html" }).OutputFiles[0], new CHMDocument(), b.Settings, tempFiles, tcon);
+
+            Assert.Single(tempFiles);
         }
 
         [Fact]
@@ -61,6 +81,7 @@ namespace NuHelp.Tests
             using (Word word = new Word())
             {
                 WordDocument doc = word.Documents.Open(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "word.docx"));
+                Assert.Same(doc, word.Documents[1]);
                 doc.MailMerge.OpenDataSource(data);
                 doc.MailMerge.Destination = WdMailMergeDestination.wdSendToNewDocument;
                 doc.MailMerge.Execute();

@@ -118,10 +118,15 @@ namespace Quarelix.Core.IO
 					{
 						common = comps1[i];
 						// A drive part like "C:" gets a backslash, so Path.Combine makes "C:\x"
-						// and not the drive-relative "C:x".
+						// and not the drive-relative "C:x". The empty parts before a share or
+						// root path each stand for a separator, so "\\server" keeps its start.
 						if (common.EndsWith(":"))
 							common += "\\";
+						else if (common.Length == 0)
+							common += Path.DirectorySeparatorChar;
 					}
+					else if (comps1[i].Length == 0 && common == Path.DirectorySeparatorChar.ToString())
+						common += Path.DirectorySeparatorChar;
 					else
 						common = Path.Combine(common, comps1[i]);
 				}

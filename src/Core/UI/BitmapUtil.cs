@@ -34,7 +34,11 @@ namespace Quarelix.Core.UI
             int height = s.Height;
 
             if (width == 0 || height == 0)
+            {
+                grTest.Dispose();
+                bitmapTest.Dispose();
                 return new System.Drawing.Bitmap(1, 1);
+            }
 
             // The bitmap takes its resolution from grTest, so the measured size and the drawn text
             // use the same DPI.
@@ -78,7 +82,13 @@ namespace Quarelix.Core.UI
             }
 
             // If minX not found, then vertical line is empty
-            if (minX < 0) return new Bitmap(1, 1);
+            if (minX < 0)
+            {
+                bitmap.Dispose();
+                gr.Dispose();
+                grTest.Dispose();
+                return new Bitmap(1, 1);
+            }
 
             // Find maxX
             for (int x = width-1; x >= 0; x--)

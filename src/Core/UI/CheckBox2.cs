@@ -77,9 +77,25 @@ namespace Quarelix.Core.UI
             set
             {
                 // The preferred width depends on the factor, so the cached size has to be
-                // recalculated.
+                // recalculated, and an auto-sized box takes it at its parent's next layout.
                 recalcPreferredSize = true; 
                 this.checkMarkHeightFactor = value;
+                if (AutoSize && Parent != null)
+                    Parent.PerformLayout(this, "CheckMarkHeightFactor");
+            }
+        }
+
+        /// <summary>
+        /// The extra width of the enlarged mark depends on the style, so the cached size is
+        /// recalculated.
+        /// </summary>
+        public new FlatStyle FlatStyle
+        {
+            get { return base.FlatStyle; }
+            set
+            {
+                recalcPreferredSize = true;
+                base.FlatStyle = value;
             }
         }
 

@@ -82,7 +82,8 @@ namespace Quarelix.Core.UI
                 // A disabled box paints the control colour, not the selection colour.
                 if (!Enabled)
                     color = SystemColors.Control;
-                e.Graphics.FillRectangle(new SolidBrush(color), e.Bounds);
+                using (SolidBrush brush = new SolidBrush(color))
+                    e.Graphics.FillRectangle(brush, e.Bounds);
 
                 // A negative index falls back to the selected item. A null item draws as empty
                 // text.
@@ -90,7 +91,8 @@ namespace Quarelix.Core.UI
                 string text = item == null ? String.Empty : textFormatter.getText(item);
 
                 // Text rendering
-                e.Graphics.DrawString(text, e.Font, new SolidBrush(e.ForeColor), e.Bounds.X, e.Bounds.Y);
+                using (SolidBrush brush = new SolidBrush(e.ForeColor))
+                    e.Graphics.DrawString(text, e.Font, brush, e.Bounds.X, e.Bounds.Y);
             }
         }
 

@@ -466,6 +466,8 @@ namespace Quarelix.Core.UI
             DropMenu.SuspendLayout();
             DropMenu.Font = Font;
             DropMenu.ResumeLayout(true);
+
+            ResumeLayout(true);
         }
 
         protected override void OnVisibleChanged(EventArgs e)
@@ -482,7 +484,10 @@ namespace Quarelix.Core.UI
         public virtual void SetText(string text)
         {
             dummy.Text = text;
-            RefreshComboText();
+            // Only the repaint of RefreshComboText, which would put the checked summary back.
+            SelectedIndex = -1;
+            RefreshItems();
+            SelectedIndex = 0;
         }
 
         public virtual string GetText()

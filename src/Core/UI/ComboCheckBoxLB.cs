@@ -365,7 +365,7 @@ namespace Quarelix.Core.UI {
           for (int i = 0; i < checkedStateArr.Length; i++)
             ccb.Items.SetIndexCheckState(i, checkedStateArr[i]);
         }
-        else if (keyData == (Keys.Shift | Keys.Delete) || keyData == Keys.Q) {
+        else if (keyData == (Keys.Shift | Keys.Delete)) {
           // sets everything to all unchecked if anything is checked, otherwise all checked
           if (ccb.ShiftDeleteEnabled) {
             // Refresh is held off during the loop and restored in finally even if a handler
@@ -447,8 +447,11 @@ namespace Quarelix.Core.UI {
           Dummy d = (Dummy)Items[ice.Index];
           ItemCheckEventArgs2<T> e = new ItemCheckEventArgs2<T>(ice.Index, ice.NewValue, ice.CurrentValue, d.item);
           combo.OnCheckStateChanging(e);
-          if (e.Cancel)
+          // A cancelled change keeps the current state, which the list then applies.
+          if (e.Cancel) {
+            ice.NewValue = ice.CurrentValue;
             return;
+          }
           base.OnItemCheck(ice);
           // The list applies NewValue only after OnItemCheck returns. The changed notification is
           // therefore posted, so it runs once the new state is in place; without a handle it runs

@@ -147,7 +147,8 @@ namespace Quarelix.Core.UI
 			{
 				base.OnItemAdded(e);
 
-				if (origOrder != null)
+				// Separators between toggle groups are no menu items and keep no place in the order.
+				if (origOrder != null && e.Item is ToolStripMenuItem)
 					origOrder.Add((ToolStripMenuItem)e.Item);
 			}
 
@@ -156,7 +157,7 @@ namespace Quarelix.Core.UI
 				base.OnItemRemoved(e);
 
 				if (origOrder != null)
-					origOrder.Remove((ToolStripMenuItem)e.Item);
+					origOrder.Remove(e.Item as ToolStripMenuItem);
 			}
 
 			protected override void OnOpening(CancelEventArgs e)
@@ -167,7 +168,7 @@ namespace Quarelix.Core.UI
 				if (ccb._needsTextRefresh)
 				{
 					ccb._needsTextRefresh = false;
-					foreach (ToolStripItem item in Items)
+					foreach (ToolStripItem item in Items.OfType<ToolStripMenuItem>())
 					{
 						item.Text = ccb.ToString((T)item.Tag);
 					}
@@ -179,7 +180,7 @@ namespace Quarelix.Core.UI
 				if (ccb.AutoArrange)
 				{
 					if (origOrder == null)
-						origOrder = Items.Cast<ToolStripMenuItem>().ToList();
+						origOrder = Items.OfType<ToolStripMenuItem>().ToList();
 
 					List<ToolStripItem> ar = new List<ToolStripItem>();
 					ar.AddRange(origOrder.Where(i => i.CheckState == CheckState.Checked).ToArray());
@@ -396,9 +397,9 @@ namespace Quarelix.Core.UI
 							// of one is a plain check item.
 							var mi = AddInternal(item.item, state, items2.Count > 1, item.toggles);
 
-							// Every entry of toggles is read here, so none may be null in this
-							// path.
-							mi.ToolTipText = ToolTips.DefaultFormatText(item.toggles.ToolTip, ToolTips.GlobalMaxLineWidth);
+							// An item without a ToggleAttribute has no tooltip.
+							if (item.toggles != null)
+								mi.ToolTipText = ToolTips.DefaultFormatText(item.toggles.ToolTip, ToolTips.GlobalMaxLineWidth);
 						}
 					}
 				}				
@@ -444,7 +445,7 @@ namespace Quarelix.Core.UI
 
 			public IList<T> AllItems
 			{
-				get { return Items.Cast<ToolStripItem>().Select(mi => mi.Tag).Cast<T>().ToList(); }
+				get { return Items.OfType<ToolStripMenuItem>().Select(mi => mi.Tag).Cast<T>().ToList(); }
 			}
 
 			public IList<T> GetItems(CheckState state) 

@@ -103,7 +103,7 @@ namespace Quarelix.Core.UI
                 dummyForm = new Form();
                 htDummyForm[fiFinal.Name] = dummyForm;
             }
-            Help.ShowHelp(dummyForm, fiFinal.Name, HelpNavigator.Topic, url);
+            Help.ShowHelp(dummyForm, fiFinal.FullName, HelpNavigator.Topic, url);
 
             if (htWasOpened[fiFinal.FullName] == null)
             {

@@ -917,9 +917,10 @@ namespace Quarelix.Core.UI
                 }
             }
 
-            // The match count is shown only while highlighting is on. In compact layout
+            // The match count is shown only while highlighting is on, and only for content that
+            // can be counted (count is not -1). In compact layout
             // cbHighlightAll has no parent, so the tooltip is anchored to btnFind.
-            if (cbHighlightAll.Checked)
+            if (cbHighlightAll.Checked && count >= 0)
             {
                 string msg = "{0} match(es) found.".Pluralize(count);
                 Control control = cbHighlightAll.Parent == null ? btnFind : (Control)cbHighlightAll;
@@ -1050,8 +1051,8 @@ namespace Quarelix.Core.UI
             if (text.Length == 0)
                 return;
 
-            // A null sender is treated as Find Next. The cast to Control further down assumes src
-            // is a Control.
+            // A null sender is treated as Find Next. A sender that is no Control, a menu item,
+            // anchors the no-match tooltip at btnFind.
             if (src == null)
                 src = btnFindNext;
 
@@ -1124,7 +1125,7 @@ namespace Quarelix.Core.UI
 
             if (!found)
             {
-                Control c = (Control)src;
+                Control c = src as Control ?? btnFind;
                 tips.Show("No matches found.", c, c.Width, -c.Height, 5000);
             }
 

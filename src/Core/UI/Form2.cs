@@ -144,7 +144,7 @@ namespace Quarelix.Core.UI
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
 		{
 			// Ctrl+Shift+Space resets the font to the system default size.
-			if (keyData == (Keys.ShiftKey | Keys.Control | Keys.Space))
+			if (keyData == (Keys.Shift | Keys.Control | Keys.Space))
 			{
 				Font = Font.NewSize(SystemFonts.DefaultFont.Size);
 				return true;
@@ -218,15 +218,20 @@ namespace Quarelix.Core.UI
 				// else keep loop going
 			}
 
-			// must do actual work on the main thread.
-			BeginInvoke(new Action(() =>
+			// must do actual work on the main thread. A form closed during the wait has no handle
+			// left, and no font to update.
+			try
 			{
-				// Stays true during the whole tree update, so handlers can ignore font changes the
-				// resize itself causes.
-				IsFontChanging = true;
-				UpdateFont();
-				IsFontChanging = false;
-			}));
+				BeginInvoke(new Action(() =>
+				{
+					// Stays true during the whole tree update, so handlers can ignore font changes
+					// the resize itself causes.
+					IsFontChanging = true;
+					UpdateFont();
+					IsFontChanging = false;
+				}));
+			}
+			catch (InvalidOperationException) { }
 		}
 
 		/// <summary>
@@ -369,6 +374,9 @@ namespace Quarelix.Core.UI
 
 			public void RestoreSelection()
 			{
+				// select cell first, since setting the current cell resets the selection to it
+				if (currentCell != null) dgv.CurrentCell = dgv.Rows[currentCell.Value.Y].Cells[currentCell.Value.X];
+
 				// select cells
 				foreach (Point p in cells) dgv.Rows[p.Y].Cells[p.X].Selected = true;
 
@@ -377,9 +385,6 @@ namespace Quarelix.Core.UI
 
 				// select cols
 				foreach (int i in cols) dgv.Columns[i].Selected = true;
-
-				// select cell
-				if (currentCell != null) dgv.CurrentCell = dgv.Rows[currentCell.Value.Y].Cells[currentCell.Value.X];
 			}
 		}
 
@@ -762,6 +767,7 @@ namespace Quarelix.Core.UI
 			Size capButtonSize = SystemInformation.CaptionButtonSize;
 
 			Debug.WriteLine("close button: background bounds " + backBounds.ToString() + ", true size " + trueSize.ToString() + ", cap button size " + capButtonSize.ToString());
+			g.Dispose();
 		}
 	} // class
 } // namespace

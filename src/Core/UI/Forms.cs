@@ -148,9 +148,9 @@ namespace Quarelix.Core.UI
 			}
 			else
 			{
-				// A Form's Location is already in screen coordinates; other controls are converted
-				// to screen coordinates first.
-				System.Drawing.Point p = (host is Form) ? host.Location : host.PointToScreen(host.Location);
+				// A Form's Location is already in screen coordinates; for other controls their own
+				// top left corner is converted to screen coordinates.
+				System.Drawing.Point p = (host is Form) ? host.Location : host.PointToScreen(System.Drawing.Point.Empty);
 				x = p.X + (host.Width - w) / 2;
 				y = p.Y + (host.Height - h) / 2;
 				f.Location = new MyPoint(x, y);
@@ -748,6 +748,19 @@ namespace Quarelix.Core.UI
 
 		private bool recalcPreferredSize = true;
 		private System.Drawing.Size szPreferred = System.Drawing.Size.Empty;
+
+		/// <summary>
+		/// The image is part of the preferred size, so the cached size is recalculated.
+		/// </summary>
+		public new Image Image
+		{
+			get { return base.Image; }
+			set
+			{
+				recalcPreferredSize = true;
+				base.Image = value;
+			}
+		}
 
 		/// <summary>
 		/// Cached like LabelHost; the image width is added beside the text and the height becomes

@@ -103,6 +103,8 @@ namespace Quarelix.Core.UI
         }
 
         private const int WH_CALLWNDPROCRET = 12;
+        // The hook sees window messages, not CBT codes: a dialog box has just been set up.
+        private const uint WM_INITDIALOG = 0x0110;
 
         public static bool DisableBeeps = false;
 
@@ -150,7 +152,7 @@ namespace Quarelix.Core.UI
                 if (TimeoutMillis > 0 && !timerStarted)
                 {
                     // only arm the timer if there are no open forms and no main window 
-                    if ((Application.OpenForms.Count == 0 && (System.Windows.Application.Current == null || System.Windows.Application.Current.MainWindow == null)) || msg.message == (uint) CbtHookAction.HCBT_ACTIVATE)
+                    if ((Application.OpenForms.Count == 0 && (System.Windows.Application.Current == null || System.Windows.Application.Current.MainWindow == null)) || msg.message == WM_INITDIALOG)
                     {
                         timerStarted = true;
                         // AutoReset is false, so Elapsed fires once on a thread-pool thread, after
@@ -166,10 +168,11 @@ namespace Quarelix.Core.UI
                             {
                                 // kill the message box by sending back close
                                 uint WM_CLOSE = 0x0010;
-                                unchecked { SendMessage(msg.hwnd, (UInt32) WM_CLOSE, IntPtr.Zero, IntPtr.Zero); }
-                                // Show reads this flag after MessageBox.Show returns, so it is set
-                                // only once the close has actually been sent.
+                                // Show reads this flag as soon as MessageBox.Show returns, which
+                                // the close can make happen before SendMessage returns here, so it
+                                // is set first.
                                 MessageTimedOut = true;
+                                unchecked { SendMessage(msg.hwnd, (UInt32) WM_CLOSE, IntPtr.Zero, IntPtr.Zero); }
                             }
                             timer.Dispose();
                         };
@@ -177,8 +180,8 @@ namespace Quarelix.Core.UI
                     }
                 }
 
-                // if the MessageBox is now being activated, and it has not yet been activated, move the window
-                if (msg.message == (uint)CbtHookAction.HCBT_ACTIVATE && !Activated)
+                // if the MessageBox has just been set up, and it has not yet been activated, move the window
+                if (msg.message == WM_INITDIALOG && !Activated)
                 {
                     try
                     {
@@ -220,7 +223,7 @@ namespace Quarelix.Core.UI
                 // setting the button text and drawing the customcontrols must wait until the messagebox has measured itself
                 if (ButtonText.Length > 0 || (CustomControls != null && CustomControls.Count > 0))
                 {
-                    if ((Application.OpenForms.Count == 0 && (System.Windows.Application.Current == null || System.Windows.Application.Current.MainWindow == null)) || msg.message == (uint)CbtHookAction.HCBT_ACTIVATE)
+                    if ((Application.OpenForms.Count == 0 && (System.Windows.Application.Current == null || System.Windows.Application.Current.MainWindow == null)) || msg.message == WM_INITDIALOG)
                     {
                         StringBuilder className = new StringBuilder(10);
                         GetClassName(msg.hwnd, className, className.Capacity);
@@ -283,9 +286,7 @@ namespace Quarelix.Core.UI
 
                     Point pt = Cursor.Position;
 
-                    // This test reads OwnerNullCenterOn rather than co, so with an owner set the
-                    // cursor offset follows the null-owner setting.
-                    if (OwnerNullCenterOn == MessageBoxCenterOn.Cursor)
+                    if (co == MessageBoxCenterOn.Cursor)
                     {
                         // Cursor mode puts the cursor at the middle of the box; CursorCaption puts
                         // it mid-title-bar, e.g. 10 px down for a 20 px caption.

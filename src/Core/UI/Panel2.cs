@@ -46,23 +46,23 @@ namespace Quarelix.Core.UI {
 
         // add them like this for UI layout when variable number of items
         public void AddDownThenAcross(IList<Control> controls, int tupleSize, int numCols) {
-            // Rows are the item count divided by numCols, rounded up, so 7 controls over 3 columns
-            // give 3 rows and a 9-slot array. The count is not divided by tupleSize.
+            // Rows are the tuple count divided by numCols, rounded up, and each row holds numCols
+            // tuples of tupleSize slots: 7 controls in pairs over 2 columns are 4 tuples, which
+            // give 2 rows and an 8-slot array.
             int numControls = controls.Count;
-            int maxRows = numControls / numCols;
-            if (numControls % numCols != 0) ++maxRows;
+            int numTuples = (numControls + tupleSize - 1) / tupleSize;
+            int maxRows = numTuples / numCols;
+            if (numTuples % numCols != 0) ++maxRows;
 
             // Slots left unfilled stay null, and add() turns each one into an empty DControl so
             // the grid keeps its shape.
-            Control[] arr = new Control[maxRows * numCols];
+            Control[] arr = new Control[maxRows * numCols * tupleSize];
             int cindex = 0;
             bool done = false;
             for (int col = 0; col < numCols && !done; ++col) {
                 for (int row = 0; row < maxRows && !done; ++row) {
-                    // Slot index is row*numCols + col*tupleSize + i. With tupleSize above 1 this
-                    // can pass the array end or overlap the next row, so callers should keep
-                    // tupleSize at 1 or size numCols to match.
-                    int yOfs = row * numCols;
+                    // Slot index is row*numCols*tupleSize + col*tupleSize + i.
+                    int yOfs = row * numCols * tupleSize;
                     int xOfs = tupleSize * col;
                     for (int i = 0; i < tupleSize; ++i) { // each column groups "tupleSize" items together
                         // Throws when controls is empty, because the first read happens before the

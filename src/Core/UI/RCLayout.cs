@@ -655,7 +655,9 @@ namespace Quarelix.Core.UI
             {
                 this.controlList = new List<Object>();
 
-                float OldFontSize = 0;
+                // Starts at the current size, so a font change before the host is first shown
+                // passes on only the change.
+                float OldFontSize = _control.Font.Size;
 
                 _control.VisibleChanged += (object param0, System.EventArgs param1) =>
                 {
@@ -690,6 +692,8 @@ namespace Quarelix.Core.UI
             {
                 this.controlList = _control.Controls;
 
+                // A handle can be created again; the handlers below are added once.
+                bool handlersAdded = false;
                 _control.HandleCreated += (object param0, System.EventArgs param1) =>
                 {
                     Layout();
@@ -701,8 +705,9 @@ namespace Quarelix.Core.UI
                     // was created.
                     if (form != null && LayoutOnResizeOrFontChanged)
                     {
-                        if (form.Controls.Contains(_control))
+                        if (form.Controls.Contains(_control) && !handlersAdded)
                         {
+                            handlersAdded = true;
                             _control.FontChanged += (object d, EventArgs e) =>
                                 {
                                     _control.BeginInvoke(new System.Action(() =>
@@ -739,6 +744,14 @@ namespace Quarelix.Core.UI
                     NeverShown = false;
 
                     Window win = Window.GetWindow(canvas);
+                    // A canvas hosted without a WPF window follows its own size.
+                    if (win == null) {
+                        canvas.SizeChanged += (object sender, System.Windows.SizeChangedEventArgs args) =>
+                        {
+                            Layout();
+                        };
+                        return;
+                    }
 
                     DependencyPropertyDescriptor fontSizeProperty = DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.Control.FontSizeProperty, typeof(Window));
 

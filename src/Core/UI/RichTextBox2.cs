@@ -328,6 +328,8 @@ namespace Quarelix.Core.UI
 				menu.miSelectAllAndCopy.Enabled = menu.miSelectAll.Enabled;
 				menu.miPaste.Enabled = canWrite && CanPaste();
 				menu.miWordWrap.Checked = this.WordWrap;
+				// The open items are hidden unless this selection is a path.
+				menu.SetOpenItemsVisible(false, false);
 				try {
 					// The path lookup runs only for selections containing a directory separator,
 					// and an existing file shows both open items. Exceptions from malformed paths

@@ -57,6 +57,7 @@ namespace Quarelix.Core.UI
         }
         protected override void OnSizeChanged(EventArgs e)
         {
+            base.OnSizeChanged(e);
             if (!IsHandleCreated || IsDisposed)
                 return;
             // BeginInvoke is for WPF support

@@ -15,6 +15,8 @@ namespace Quarelix.Core.UI {
         public RotateFlipType RotateFlipType { get; private set; }
 
         float oldFontSize = 0f;
+        // The icon font that this item made; the one passed in belongs to the caller.
+        Font ownImageFont = null;
         public ToolStripMenuItem2(string text, string imageText, Font imageFont, Color? imageColor = null, RotateFlipType rotateFlipType = RotateFlipType.RotateNoneFlipNone) : base(text) {
             // No scaling keeps the drawn icon at the size it was rendered.
             this.ImageScaling = ToolStripItemImageScaling.None;
@@ -34,7 +36,10 @@ namespace Quarelix.Core.UI {
                 // The icon font follows the item font by the same point difference: changing the
                 // item from 9 to 11 turns a 12 pt icon font into 14 pt.
                 float adjustBy = font.Size - oldFontSize;                
+                Font oldImageFont = ImageFont;
                 ImageFont = FontEx.NewSize(ImageFont, ImageFont.Size + adjustBy);
+                if (oldImageFont == ownImageFont) oldImageFont.Dispose();
+                ownImageFont = ImageFont;
                 Image image = this.Image;
                 this.Image = (Image)BitmapUtil.CreateIcon(ImageText, ImageFont, ImageColor, DrawMethod.Graphics, true, RotateFlipType);
                 // The replaced bitmap is disposed because this item created it.

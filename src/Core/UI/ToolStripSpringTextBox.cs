@@ -77,7 +77,7 @@ namespace Quarelix.Core.UI {
 
                 int springCount = 0;
                 foreach (ToolStripItem it in ts.Items) {
-                    if (it.IsOnOverflow) {
+                    if (it.IsOnOverflow || !it.Visible) {
                         // skip
                     }
                     else if (it is IToolStripSpringItem || it == item) {

@@ -145,6 +145,9 @@ namespace Quarelix.Core.UI
             if (!String.IsNullOrEmpty(text))
             {
                 trulyLeft[c] = true;
+                // A control that already has a tip keeps one copy of each handler.
+                c.MouseEnter -= this.c_MouseEntered;
+                c.MouseLeave -= this.c_MouseLeave;
                 c.MouseEnter += this.c_MouseEntered;
                 c.MouseLeave += this.c_MouseLeave;
 
@@ -229,7 +232,9 @@ namespace Quarelix.Core.UI
         /// </summary>
         public void Batch(Object item, string text, bool wrapText = true, bool stripHtmlTags = false, int? maxLines = null)
         {
-            batchList.Add(new TData { item = item, text = text, wrap = wrapText, stripHtmlTags = stripHtmlTags, maxLines = maxLines });
+            // The worker of an earlier ApplyBatched may still be taking entries off the list.
+            lock (batchList)
+                batchList.Add(new TData { item = item, text = text, wrap = wrapText, stripHtmlTags = stripHtmlTags, maxLines = maxLines });
         }
 
         public void ApplyBatched()
@@ -479,8 +484,9 @@ namespace Quarelix.Core.UI
                         double remainWidth = ft.Width - prevWidth; // not counting final hyphen to be added
 
                         // Only a sliver no wider than one "w" follows the last break, so the line
-                        // ends at that break and the word moves down.
-                        if (remainWidth <= space)
+                        // ends at that break and the word moves down. A break before pos belongs
+                        // to a line already written.
+                        if (remainWidth <= space && prevPre >= pos)
                         {
                             // prev text + a space doesn't break, use it:
                             addText = prevText;

@@ -124,6 +124,8 @@ namespace Quarelix.Core.Utils
                 Color tt = colors[i];
 
                 float dHue = Math.Abs(hue - tt.GetHue());
+                // Hue is an angle, so 359 and 1 degrees are 2 apart.
+                if (dHue > 180) dHue = 360 - dHue;
                 float dSat = Math.Abs(sat - tt.GetSaturation());
                 float dBr = Math.Abs(br - tt.GetBrightness());
 

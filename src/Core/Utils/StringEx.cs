@@ -51,7 +51,7 @@ namespace Quarelix.Core.Utils
             IEnumerator iter = e.GetEnumerator();
             bool isNext = iter.MoveNext();
             Object curr = null;
-            Object next = iter.Current;
+            Object next = isNext ? iter.Current : null;
 
             while (count <= maxItems && isNext)
             {
@@ -85,7 +85,17 @@ namespace Quarelix.Core.Utils
                     }
                 }
                 else
+                {
                     sb.Append(str);
+                    // With maxItems 1 the first item is also the last one shown.
+                    if (isNext && count == maxItems)
+                    {
+                        int n = 1;
+                        while (iter.MoveNext())
+                            n++;
+                        sb.Append(trailer.Pluralize(n));
+                    }
+                }
 
                 count += 1;
             }
@@ -737,7 +747,6 @@ namespace Quarelix.Core.Utils
             // Named entities are matched ignoring case, so "&NBSP;" is also turned into a space.
             s = Replace(s, "&nbsp;", " ", sc);
             s = Replace(s, "&quot;", "\"", sc);
-            s = Replace(s, "&amp;", "&", sc);
             s = Replace(s, "&gt;", ">", sc);
             s = Replace(s, "&lt;", "<", sc);
 
@@ -766,8 +775,13 @@ namespace Quarelix.Core.Utils
                 {
                     sb.Append(s.Substring(prevIdx, idx - prevIdx));
                     String numStr = s.Substring(idx + 2, idx2 - (idx + 2));
-                    char ch = (char)int.Parse(numStr);
-                    sb.Append(ch);
+                    // Code points above 65535 take two chars; a number that is no code point
+                    // stays as it is.
+                    int code;
+                    if (int.TryParse(numStr, out code) && code <= 0x10FFFF && (code < 0xD800 || code > 0xDFFF))
+                        sb.Append(char.ConvertFromUtf32(code));
+                    else
+                        sb.Append(s.Substring(idx, idx2 + 1 - idx));
                 }
                 else
                 {
@@ -778,7 +792,9 @@ namespace Quarelix.Core.Utils
             }
             sb.Append(s.Substring(prevIdx));
 
-            return sb.ToString();
+            // "&amp;" goes last, so an escaped entity such as "&amp;lt;" becomes "&lt;" and is
+            // not decoded a second time.
+            return Replace(sb.ToString(), "&amp;", "&", sc);
         }
 
         public static String Reverse(String s)

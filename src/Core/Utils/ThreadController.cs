@@ -124,8 +124,9 @@ namespace Quarelix.Core.Utils
                 lock (dummy) {
                     now = DateTime.UtcNow;
                     try {
-                        // wait will block until it is notified.
-                        Monitor.Wait(dummy);
+                        // wait will block until it is notified. The flag is read again under the
+                        // lock, since a resume or stop may have pulsed before it was taken.
+                        if (_isSuspendRequested) Monitor.Wait(dummy);
                     } catch (ThreadInterruptedException) {
                     }
                     duration = DateTime.UtcNow - now;
@@ -185,7 +186,7 @@ namespace Quarelix.Core.Utils
         public void PopDepth() {
             lock (dummy) {
                 if (IgnoreSetProgress) return;
-                if (depthStack.Count == 0) throw new Exception("Depth already equals zero and cannot be popped.");
+                if (depthStack.Count <= 1) throw new Exception("Depth already equals zero and cannot be popped.");
                 
                 // Raised before removal so the event's depth data still includes the level being
                 // popped.
@@ -247,6 +248,8 @@ namespace Quarelix.Core.Utils
 
                         lastDepth = i;
                         lastMessage = message;
+                        lastProgressValue = value;
+                        lastMaxValue = maxValue;
                         d.Message = message;
                         d.Value100 = value100;
                         d.firstEvent = false;
@@ -262,8 +265,7 @@ namespace Quarelix.Core.Utils
                         // chunk scaled by the product of factors; a child at 50% with factor 0.2
                         // lifts a parent at 30 to 40.
                         for (int j = i; j > 0; j--) {
-                            d = depthStack[j];
-                            double? parentBarFactor = d.ParentProgressFactor;
+                            double? parentBarFactor = depthStack[j].ParentProgressFactor;
                             if (!parentBarFactor.HasValue) {
                                 break;
                             }

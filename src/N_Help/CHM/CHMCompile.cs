@@ -344,11 +344,13 @@ namespace Quarelix.NüHelp.CHM
                 psi0.UseShellExecute = false;
                 psi0.CreateNoWindow = true;
                 psi0.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-                var proc0 = System.Diagnostics.Process.Start(psi0);
-                proc0.WaitForExit();
-                // A failing pre-compile step stops the build before hhc.exe runs.
-                if( proc0.ExitCode != 0 )
-                    throw new ArgumentException("Pre-compile process exit code is non-zero: " + proc0.ExitCode);
+                using (var proc0 = System.Diagnostics.Process.Start(psi0))
+                {
+                    proc0.WaitForExit();
+                    // A failing pre-compile step stops the build before hhc.exe runs.
+                    if( proc0.ExitCode != 0 )
+                        throw new ArgumentException("Pre-compile process exit code is non-zero: " + proc0.ExitCode);
+                }
             }
 
             // The project path is quoted so that folders with spaces reach hhc.exe as one
@@ -359,11 +361,14 @@ namespace Quarelix.NüHelp.CHM
             psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true;
             psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-            var process = System.Diagnostics.Process.Start(psi);
-            // A compiler that has already ended cannot be lowered, and needs not be.
-            try { process.PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal; } catch (InvalidOperationException) { }
-            // Reading to the end of stdout blocks until hhc.exe closes its output.
-            compilerMessages = process.StandardOutput.ReadToEnd();
+            using (var process = System.Diagnostics.Process.Start(psi))
+            {
+                // A compiler that has already ended cannot be lowered, and needs not be.
+                try { process.PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal; } catch (InvalidOperationException) { }
+                // Reading to the end of stdout blocks until hhc.exe closes its output.
+                compilerMessages = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
             compilerMessages = compilerMessages.Replace("\r\r", "\r"); // I saw this once, just cleanup
 
             if (badFilePaths.Count > 0)
@@ -692,7 +697,7 @@ namespace Quarelix.NüHelp.CHM
                 throw new ArgumentException("Word document file '" + docFile.FullName + "' does not exist.");
 
             {
-                string outputFolder = Path.GetDirectoryName(htmlFile.Directory.FullName);
+                string outputFolder = htmlFile.Directory.FullName;
                 if (!Directory.Exists(outputFolder))
                     throw new ArgumentException("Output folder '" + outputFolder + "' does not exist.");
             }
@@ -706,11 +711,12 @@ namespace Quarelix.NüHelp.CHM
 
             // This code page is kept if the document encoding is never read.
             int encodingCodePage = 1252; // Windows-1252, Western European (Windows)
+            WordDocument doc = null;
             
             try
             {
                 wordApp.Visible = visible;
-                WordDocument doc = wordApp.Documents.Open(docFile.FullName, ReadOnly:true, AddToRecentFiles:false);
+                doc = wordApp.Documents.Open(docFile.FullName, ReadOnly:true, AddToRecentFiles:false);
                 encodingCodePage = (int)doc.TextEncoding;
 
                 doc.SaveAs(htmlFile.FullName,
@@ -728,6 +734,9 @@ namespace Quarelix.NüHelp.CHM
                 {
                     if (isAppCreated)
                         wordApp.Dispose();
+                    // A Word instance passed in stays open, but not with the document in it.
+                    else if (doc != null && !doc.IsDisposed)
+                        doc.Close();
                 }
                 catch { }
             }

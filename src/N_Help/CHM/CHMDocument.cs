@@ -395,7 +395,8 @@ namespace Quarelix.NüHelp.CHM {
 			List<String> frontMatterFiles = new List<string>();
 			List<String> htmlFilesArray = new List<string>();
 			List<String> bodyArray = new List<String>();
-			Hashtable hashNodes = new Hashtable();
+			// Keyed by path without case, as the file system and the CHM see it.
+			Hashtable hashNodes = new Hashtable(StringComparer.InvariantCultureIgnoreCase);
 
 			List<CHMNode> homeCHMNodes = new List<CHMNode>();
 			List<CHMNode> allNodes = new List<CHMNode>();
@@ -534,7 +535,8 @@ namespace Quarelix.NüHelp.CHM {
 					homeCHMNodes.Add(cn);
 
 				int nextHeadingStart = HTag(html_body, index + htagC.Length, sc, harr, out htag);
-				int len = nextHeadingStart - (index + htagC.Length);
+				// The body starts at originalLength, past the enclosing div when there is one.
+				int len = nextHeadingStart - originalLength;
 				// For the last heading, the body runs to the end of the file.
 				if (nextHeadingStart == -1) {
 					len = html_body.Length - originalLength;
@@ -1086,6 +1088,8 @@ namespace Quarelix.NüHelp.CHM {
 										break;
 									}
 								}
+								if (n != null)
+									break;
 							}
 						}
 
@@ -1643,7 +1647,7 @@ namespace Quarelix.NüHelp.CHM {
 			char literalChar = options.TokenLiteralChar.Length > 0 ? options.TokenLiteralChar[0] : '"';
 			String delimChar = options.OutputDelimChar.Replace("<tab>", "\t").Replace("<space>", " ").Replace("<none>", "");
 			String newline = options.OutputNewline.Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\t", "\t");
-			String literalCharString = options.TokenLiteralChar ?? "";
+			String literalCharString = "" + literalChar;
 
 			// check to see if anchors or indexEntries are being used
 			bool hasAnchors = tokensArray.Where(s => isAnchors(s)).FirstOrDefault() != null;

@@ -13,7 +13,7 @@ namespace Quarelix.Core.Interop.Word
 	/// </summary>
 	public class WordDocument : IDisposable
 	{
-		private object obj;
+		internal object obj;
 		private Word wd;
 		private MailMerge mailMerge;
 		private string filename;

@@ -65,9 +65,15 @@ namespace Quarelix.Core.Interop.Word
 				if (Index <= 0)
 					throw new ArgumentException("Documents index is base-1, invalid index: " + Index);
 				object documentCom = wd.Get(obj, "Item", new object[] { Index });
-				WordDocument doc = new WordDocument(documentCom, wd);
-				// Every read adds a new wrapper, so reading the same index twice tracks two
-				// wrappers for one document.
+				// A document that is already tracked keeps its wrapper, so CloseAll closes it
+				// once; the extra reference to it is released.
+				WordDocument doc = documents.Find(d => d.obj == documentCom);
+				if (doc != null)
+				{
+					if (Marshal.IsComObject(documentCom)) Marshal.ReleaseComObject(documentCom);
+					return doc;
+				}
+				doc = new WordDocument(documentCom, wd);
 				documents.Add(doc);
 				return doc;
 			}
