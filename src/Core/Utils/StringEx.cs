@@ -70,31 +70,23 @@ namespace Quarelix.Core.Utils
                     else
                     {
                         sb.Append(separator).Append(str);
-                        if (count == maxItems)
-                        {
-                            // n starts at 1 because next already holds the first item past the
-                            // limit. With five items, maxItems 3 and trailer " and {0} other(s)",
-                            // the result is "a, b, c and 2 others".
-                            int n = 1;
-                            while (iter.MoveNext())
-                                n++;
-                            // The trailer goes through Pluralize, so it can contain a {0}
-                            // placeholder for the count of hidden items.
-                            sb.Append(trailer.Pluralize(n));
-                        }
                     }
                 }
                 else
-                {
                     sb.Append(str);
-                    // With maxItems 1 the first item is also the last one shown.
-                    if (isNext && count == maxItems)
-                    {
-                        int n = 1;
-                        while (iter.MoveNext())
-                            n++;
-                        sb.Append(trailer.Pluralize(n));
-                    }
+
+                // The trailer follows the last item shown, which with maxItems 1 is the first.
+                if (isNext && count == maxItems)
+                {
+                    // n starts at 1 because next already holds the first item past the
+                    // limit. With five items, maxItems 3 and trailer " and {0} other(s)",
+                    // the result is "a, b, c and 2 others".
+                    int n = 1;
+                    while (iter.MoveNext())
+                        n++;
+                    // The trailer goes through Pluralize, so it can contain a {0}
+                    // placeholder for the count of hidden items.
+                    sb.Append(trailer.Pluralize(n));
                 }
 
                 count += 1;
